@@ -4,7 +4,6 @@ using System.Text;
 using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
-using ITransportLayer;
 
 namespace Pridevex.ZWave.Communication
 {
@@ -112,7 +111,7 @@ namespace Pridevex.ZWave.Communication
         /// <summary>
         /// Transport layer.
         /// </summary>
-		private ITransportLayer.ITransportLayer transportLayer;
+		private ITransportLayer transportLayer;
 
         /// <summary>
         /// Contains the removed node.
@@ -222,7 +221,7 @@ namespace Pridevex.ZWave.Communication
         public void Open(string transportLayerLibrary, string connectionString)
         {
             Assembly assembly = Assembly.Load(transportLayerLibrary);
-            transportLayer = (ITransportLayer.ITransportLayer)FindInterface(assembly, "ITransportLayer");
+            transportLayer = (ITransportLayer)FindInterface(assembly, "ITransportLayer");
 
             frameLayer = new FrameLayer();
             frameLayer.EnableTracing(false);
@@ -267,7 +266,7 @@ namespace Pridevex.ZWave.Communication
         /// <summary>
         /// Returns a reference to the transport layer.
         /// </summary>
-        public ITransportLayer.ITransportLayer GetTransportLayer
+        public ITransportLayer GetTransportLayer
         {
             get { return transportLayer; }
         }

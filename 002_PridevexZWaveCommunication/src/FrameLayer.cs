@@ -355,7 +355,7 @@ namespace Pridevex.ZWave.Communication
 			this.log.Write(resourceManager.GetString("TransmitAckowledge"));
 
 			// Create array containing ACK data
-            transportLayer.Write(new byte[1] { (byte)DataFrame.ControlChars.ACK });
+            transportLayer.Write(new byte[1] { (byte)DataFrame.HeaderType.Acknowledge });
 			
 			// Save statistics
 			lock (this.stats)
@@ -372,7 +372,7 @@ namespace Pridevex.ZWave.Communication
 			this.log.Write(resourceManager.GetString("TransmitNoAcknowledge"));
 
             // Create array containing NAK data
-            byte[] buffer = new byte[1] { (byte)DataFrame.ControlChars.NAK };
+            byte[] buffer = new byte[1] { (byte)DataFrame.HeaderType.NotAcknowledged };
 			
 			// Send NAK
             transportLayer.Write(buffer);
@@ -465,11 +465,11 @@ namespace Pridevex.ZWave.Communication
                 case FrameReceiveState.FRS_SOF_HUNT:
 
                     // Between frames, bytes other than SOF, ACK, NAK and CAN are ignored.
-                    if ((byte)DataFrame.ControlChars.SOF == buffer)
+                    if ((byte)DataFrame.HeaderType.StartOfFrame == buffer)
                     {
                         this.parserState = FrameLayer.FrameReceiveState.FRS_LENGTH;
                     }
-                    else if ((byte)DataFrame.ControlChars.ACK == buffer)
+                    else if ((byte)DataFrame.HeaderType.Acknowledge == buffer)
                     {
                         // Store statistics
                         lock (this.stats)
@@ -487,7 +487,7 @@ namespace Pridevex.ZWave.Communication
 
                         this.log.Write(this.resourceManager.GetString("ReceivedAcknowledge"));
                     }
-                    else if ((byte)DataFrame.ControlChars.NAK == buffer)
+                    else if ((byte)DataFrame.HeaderType.NotAcknowledged == buffer)
                     {
                         // Store statistics
                         lock (this.stats)
@@ -498,7 +498,7 @@ namespace Pridevex.ZWave.Communication
                         this.CheckRetransmission(true);
                         this.log.Write(this.resourceManager.GetString("ReceivedNoAcknowledge"));
                     }
-                    else if ((byte)DataFrame.ControlChars.CAN == buffer)
+                    else if ((byte)DataFrame.HeaderType.Can == buffer)
                     {
                         this.log.Write(this.resourceManager.GetString("ReceivedCancel"));
 

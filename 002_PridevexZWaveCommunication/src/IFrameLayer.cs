@@ -38,6 +38,7 @@ namespace Pridevex.ZWave.Communication
 		/// <summary>
 		/// The SetCallbackHandler method sets the specified handler to be the callback
 		/// handler for received asynchronous data frames from a Z-Wave controller.
+		/// A single handler is held; setting it replaces any earlier one.
 		/// </summary>
 		/// <param name="handler">the handler for received data frames.</param>
         void SetCallbackHandler(IFrameLayerAsyncCallback handler);
@@ -48,5 +49,10 @@ namespace Pridevex.ZWave.Communication
         /// </summary>
         /// <returns>Frame statistics</returns>
         FrameStatistics GetStatistics();
+
+        /// <summary>
+        /// Enables or disables trace logging of the frames sent and received.
+        /// </summary>
+        void EnableTracing(bool enable);
 	}
 }

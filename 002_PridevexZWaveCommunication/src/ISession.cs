@@ -44,7 +44,7 @@ namespace Pridevex.ZWave.Communication
 		/// handler for received data packets from a node in the Z-Wave network.
 		/// </summary>
 		/// <param name="handler">the handler for received data packets.</param>
-		void SetCallbackHandler(ISessionAsyncCallback handler);
+		void SetCallbackHandler(ISessionLayerAsyncCallback handler);
 
 		/// <summary>
 		/// The GetStatistics method returns session statistics. Quality monitoring can be performed

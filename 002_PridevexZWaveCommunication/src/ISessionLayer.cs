@@ -22,7 +22,7 @@ namespace Pridevex.ZWave.Communication
         /// <param name="frameLayer">Frame layer object</param>
         /// <param name="transportLayer">Transport layer object</param>
         /// <param name="connectionString">(n/a)</param>
-        void Open(IFrameLayer frameLayer, ITransportLayer.ITransportLayer transportLayer, string connectionString);
+        void Open(IFrameLayer frameLayer, ITransportLayer transportLayer, string connectionString);
 
         /// <summary>
         /// Ends the session started by Open.
