@@ -2992,10 +2992,10 @@ namespace Pridevex.ZWave.Communication
             { return mask; }
 
             /// <summary>
-            /// Returns the whole byte holding the node's bit, indexed without the 1-based shift.
+            /// Returns the whole byte holding the node's bit; ids are 1-based as in SetBit.
             /// </summary>
             public byte Get(byte nodeId)
-            { return mask[(nodeId >> 3)]; }
+            { return mask[((nodeId - 1) >> 3)]; }
 
             public void Store(byte[] array)
             {

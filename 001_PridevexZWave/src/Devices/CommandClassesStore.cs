@@ -1,5 +1,6 @@
 using System;
 using Pridevex.ZWave.Events;
+using NodeBitmask = Pridevex.ZWave.Communication.ApplicationLayer.NodeBitmask;
 
 namespace Pridevex.ZWave.Devices
 {

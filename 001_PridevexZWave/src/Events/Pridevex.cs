@@ -6,5 +6,7 @@ namespace Pridevex.ZWave.Events
     public delegate void ResponseReceivedEventHandler(ResponseReceivedEventArgs args);
     public delegate void SerialApiTestEventHandler(SerialApiTestEventArgs args);
     public delegate void StatusChangedEventHandler(StatusChangedArgs args);
-    public delegate void UnsolititedFrameReceivedEventHandler(UnsolititedFrameReceivedArgs args);
+    public delegate void UnsolititedFrameReceivedEventHandler(FrameReceivedEventArgs args);
+    public delegate byte[] GetExternalStorageBufferEventHandler(long offset, byte length);
+    public delegate void PutExternalStorageBufferEventHandler(uint offset, byte[] buffer, uint length);
 }

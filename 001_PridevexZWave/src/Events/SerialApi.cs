@@ -6,6 +6,9 @@ using System.ComponentModel;
 using System.Diagnostics;
 
 using Pridevex.ZWave.Enums;
+using CommandTypes = Pridevex.ZWave.Communication.DataFrame.CommandType;
+using TransmitStatuses = Pridevex.ZWave.Communication.TXStatus;
+using NodeStatuses = Pridevex.ZWave.Communication.NodeStatus;
 using Pridevex.ZWave.Devices;
 using Pridevex.ZWave.Exceptions;
 
@@ -534,9 +537,9 @@ namespace Pridevex.ZWave.Logging
         /// <param name="transaction">A DataTransaction object that contains the data and method specification to update the BindingList object.</param>
         private void ExecuteTransaction(DataTransaction transaction)
         {
-            // Runs on the synchronization context's thread. Clear, Insert, Remove and Set call the
-            // BindingList implementations directly rather than this class's overrides, so they are
-            // applied instead of being marshalled again.
+            // Runs on the synchronization context's thread. Clear, Insert, Remove, Set and Add call
+            // the BindingList implementations directly rather than this class's overrides, so they
+            // are applied instead of being marshalled again.
             switch (transaction.DataOperationKind)
             {
                 case DataOperationKind.Clear:
@@ -558,7 +561,7 @@ namespace Pridevex.ZWave.Logging
                     transaction.TransactionResult = newObject;
                     break;
                 case DataOperationKind.Add:
-                    base.Add((T)transaction.DataObject);
+                    base.InsertItem(base.Count, (T)transaction.DataObject);
                     break;
                 case DataOperationKind.EndNew:
                     base.EndNew(transaction.Index);

@@ -5,6 +5,8 @@ using System.Text;
 using Pridevex.Framework;
 using Pridevex.ZWave;
 using Pridevex.ZWave.Enums;
+using CommandTypes = Pridevex.ZWave.Communication.DataFrame.CommandType;
+using HeaderTypes = Pridevex.ZWave.Communication.DataFrame.HeaderType;
 
 #endregion
 

@@ -1,4 +1,5 @@
 using System;
+using Pridevex.ZWave.Communication;
 
 namespace Pridevex.ZWave.Runtime
 {
