@@ -67,12 +67,12 @@ namespace ZWaveCmdClass
       * The XMLsysCmdFile parameter namespace end with the suffixage "system" for distinguishing the file
       * from the file defined for commands normally belonging a specific command class.
       */
-      public String XMLsysCmdFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\ZWave_system_cmd_classes.xml";
+      public String XMLsysCmdFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ZWave_system_cmd_classes.xml");
       /**
       * provides location (full directory reference and filename) of the file to be used for
       * creating general commands belonging a specific command class.
       */
-      public String XMLcmdClassFile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\ZWave_custom_cmd_classes.xml";
+      public String XMLcmdClassFile = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "ZWave_custom_cmd_classes.xml");
 
 
       /**
@@ -609,6 +609,7 @@ namespace ZWaveCmdClass
               }
               w.WriteEndElement();
             }
+            w.WriteEndElement();
           }
           w.WriteEndElement();
         }
@@ -1555,9 +1556,9 @@ namespace ZWaveCmdClass
                 {
                   // Once the group is exhausted, the command's own parameter table is looked up,
                   // keyed by the position relative to the last group start.
-                  if (zwCmd.cmdParams.Contains((Byte)iter - variant_group_param_base))
+                  if (zwCmd.cmdParams.Contains((Byte)(iter - variant_group_param_base)))
                   {
-                    param = (CmdParam)zwCmd.cmdParams[(Byte)iter - variant_group_param_base];
+                    param = (CmdParam)zwCmd.cmdParams[(Byte)(iter - variant_group_param_base)];
                   }
                   else
                   {
@@ -1655,7 +1656,6 @@ namespace ZWaveCmdClass
                       else
                       {
                         encap_zwCmd = (ZWaveCmd)encap_zwCmdClass.cmd[encap_cmd];
-                        CmdParam encap_param = (CmdParam)((Variant_Group)zwCmd.variantGroups[variantGroup]).grpParams[(Byte)(iter - variant_group_param_base)];
                         encapInstance.Append(param.paramName + ": " + encap_zwCmd.cmdName.ToString());
                       }
                     }
@@ -1877,7 +1877,7 @@ namespace ZWaveCmdClass
 
                   // Attribute 1, when present, holds the number given to the first bit. The ++
                   // makes numbering start at 1 by default.
-                  if (param.paramAttribs.Contains(1))
+                  if (param.paramAttribs.Contains((Byte)1))
                     paramNoOffs = (Int32)param.paramAttribs[(Byte)1];
                   paramNoOffs++;
 
@@ -2245,7 +2245,7 @@ namespace ZWaveCmdClass
                       if (m_arrayField.paramOffs < payload.Length)
                         maskedValeu = (Byte)((payload[m_arrayField.paramOffs] & m_arrayField.valueMask) >> m_arrayField.valueOffs);
                       Byte fieldVal = (Byte)((value & m_arrayField.fieldMask) >> m_arrayField.shifter);
-                      if (m_arrayField.paramOffs < payload.Length && m_arrayField.fieldEnum.Contains(maskedValeu))
+                      if (m_arrayField.paramOffs < payload.Length && maskedValeu < m_arrayField.fieldEnum.Count)
                       {
                         ArrayList entriesArray = (ArrayList)m_arrayField.fieldEnum[maskedValeu];
 
