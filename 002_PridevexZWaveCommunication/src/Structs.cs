@@ -37,6 +37,19 @@ namespace Pridevex.ZWave.Communication
 		internal int duplicatePackets;
 		internal int asyncPackets;
 		internal int receiveTimeouts;
+
+		/// <summary>
+		/// The counters as text, for a caller outside this assembly.
+		/// </summary>
+		public override string ToString()
+		{
+			return string.Format(System.Globalization.CultureInfo.InvariantCulture,
+				"bytes tx {0} rx {1}; frames tx {2} rx {3} retransmitted {4} dropped {5}; ACK tx {6} rx {7}; NAK tx {8} rx {9}; " +
+				"packets tx {10} rx {11} duplicate {12} async {13}; receive timeouts {14}",
+				bytesTransmitted, bytesReceived, transmittedFrames, receivedFrames, retransmittedFrames, droppedFrames,
+				transmittedAcks, receivedAcks, transmittedNaks, receivedNaks,
+				transmittedPackets, receivedPackets, duplicatePackets, asyncPackets, receiveTimeouts);
+		}
 	}
 	#endregion
 }
