@@ -367,7 +367,7 @@ namespace ZWaveControllerStandIn
                     break;
                 case 0x53: // RequestNetworkUpdate
                     Response(cmd, 0x01);
-                    Request(cmd, f, (byte)(SucNodeId != 0 ? 0x00 : 0x03));
+                    Request(cmd, f, (byte)(SucNodeId != 0 ? 0x00 : 0x01));
                     break;
                 case 0x60: // RequestNodeInfo
                 {
@@ -671,6 +671,21 @@ namespace ZWaveControllerStandIn
             Later(() => Request(0x4B, f, 0x02, 0x00),
                   () => Request(0x4B, Concat(f, 0x03, leaving.Id, NodeInfo(leaving))),
                   () => { Nodes.Remove(leaving.Id); Request(0x4B, f, 0x06, leaving.Id, 0x00); });
+        }
+
+        /// <summary>
+        /// A device joins the network on its own: it takes the lowest free id and the controller
+        /// reports it as an ApplicationControllerUpdate ADD_DONE.
+        /// </summary>
+        public byte JoinDevice()
+        {
+            lock (this)
+            {
+                Device d = new Device(FreeId(), 0x80, 0x04, 0x10, 0x01, 0x20, 0x25, 0x86);
+                Nodes[d.Id] = d;
+                Request(0x49, Concat(0x40, d.Id, NodeInfo(d)));
+                return d.Id;
+            }
         }
 
         void SlaveLearn(byte[] p, byte f)
