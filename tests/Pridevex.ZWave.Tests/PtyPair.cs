@@ -35,6 +35,9 @@ namespace Pridevex.ZWave.Tests
             if (!socat.HasExited)
                 socat.Kill();
             socat.WaitForExit();
+            // A killed socat leaves its links behind.
+            File.Delete(HostEnd);
+            File.Delete(DeviceEnd);
         }
 
         /// <summary>The line settings of one end as stty prints them.</summary>
