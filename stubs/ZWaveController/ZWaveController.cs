@@ -86,22 +86,19 @@ namespace ZWaveControllerStandIn
             Nodes[3] = new Device(3, 0x00, 0x04, 0x20, 0x01, 0x20, 0x30, 0x80, 0x84);
             SucNodeId = 0;
             Config.Clear();
-            Config[0xDC] = new byte[] { 0x00 };
             Config[0xF2] = new byte[16];
             Config[0xF3] = new byte[16];
-            Config[0x51] = new byte[] { 0x01 };
-            Config[0xFC] = new byte[] { 0x01 };
+            SetConfigDefaults();
         }
 
         public static void Main(string[] args)
         {
             string portName = "/tmp/zwave-device";
-            ZWaveController controller = null;
             Dictionary<string, string> options = new Dictionary<string, string>();
             for (int i = 0; i + 1 < args.Length; i += 2)
                 options[args[i]] = args[i + 1];
             if (options.ContainsKey("--port")) portName = options["--port"];
-            controller = new ZWaveController(portName);
+            ZWaveController controller = new ZWaveController(portName);
             if (options.ContainsKey("--library")) controller.Library = byte.Parse(options["--library"]);
             if (options.ContainsKey("--version")) controller.Version = options["--version"];
             if (options.ContainsKey("--chip")) controller.ChipType = byte.Parse(options["--chip"]);
@@ -448,9 +445,7 @@ namespace ZWaveControllerStandIn
                     break;
                 case 0xF2: // Set_Config: id, length, value; FF 81 sets the defaults
                     if (p[0] == 0xFF)
-                    {
                         SetConfigDefaults();
-                    }
                     else
                         Config[p[0]] = p.Skip(2).Take(p[1]).ToArray();
                     Response(cmd, 0x01);
