@@ -805,8 +805,7 @@ namespace Pridevex.ZWave.Communication
                 throw new ApplicationLayerException("CMD_ZWaveGET_CONTROLLER_CAPABILITIES");
 
             byte[] payload = res.GetPayload();
-            // Both capability queries share this field, so the Controller* properties read byte 0
-            // of whichever reply came last.
+            // The Controller* properties read byte 0 of this reply.
             ctrlCapabilities = payload;
             // Bit 0 of the capability byte is the secondary-controller flag (matching
             // CtrlCapabilities.IS_SECONDARY).
@@ -829,17 +828,16 @@ namespace Pridevex.ZWave.Communication
                 throw new ApplicationLayerException("CMD_SERIAL_API_GET_CAPABILITIES");
 
             byte[] payload = res.GetPayload();
-            ctrlCapabilities = payload;
 
             // The first 8 reply bytes are header fields. The remainder is a bitmap of supported
             // serial commands in which bit n-1 means command id n.
-            if (ctrlCapabilities.Length > 8)
+            if (payload.Length > 8)
             {
                 serialCapabilityMask = new NodeBitmask();
-                byte[] funcs = new byte[ctrlCapabilities.Length - 8];
+                byte[] funcs = new byte[payload.Length - 8];
 
                 for (int i = 0; i < funcs.Length; i++)
-                    funcs[i] = ctrlCapabilities[i + 8];
+                    funcs[i] = payload[i + 8];
 
                 serialCapabilityMask.Store(funcs);
             }
@@ -2376,8 +2374,8 @@ namespace Pridevex.ZWave.Communication
         public bool ZWaveStoreHomeId(int homeId, byte nodeId)
         {
             DataPacket req = new DataPacket();
-            // The homeId and nodeId arguments are not put into the request, so an empty frame is
-            // sent.
+            // Home id most significant byte first, as ZWaveMemoryGetId reads it, then the node id.
+            req.AddPayload(new byte[] { (byte)(homeId >> 24), (byte)(homeId >> 16), (byte)(homeId >> 8), (byte)homeId, nodeId });
             bool status = sessionLayer.RequestWithNoResponse(DataFrame.CommandType.CmdStoreHomeId, req);
 
             return status;

@@ -453,6 +453,15 @@ namespace ZWaveControllerStandIn
                 case 0xF3: // Get_Config: the values of the ids asked for, one after another
                     Response(cmd, p.SelectMany(id => Config.ContainsKey(id) ? Config[id] : new byte[0]).ToArray());
                     break;
+                case 0x84: // StoreHomeId: home id, most significant byte first, then the own node id
+                {
+                    HomeId = (uint)((p[0] << 24) | (p[1] << 16) | (p[2] << 8) | p[3]);
+                    Device own = Nodes[OwnId];
+                    Nodes.Remove(OwnId);
+                    OwnId = own.Id = p[4];
+                    Nodes[OwnId] = own;
+                    break;
+                }
                 case 0x29: // NVM_GetManufacture
                     Response(cmd, Concat(ChipType, ChipRev, (byte)(HomeId >> 24), (byte)(HomeId >> 16), (byte)(HomeId >> 8), (byte)HomeId));
                     break;
@@ -598,7 +607,7 @@ namespace ZWaveControllerStandIn
                     break;
                 }
                 default:
-                    // 0x44 ReplicationCommandComplete, 0x84 StoreHomeId, 0x90 LockRoutes and
+                    // 0x44 ReplicationCommandComplete, 0x90 LockRoutes and
                     // anything unknown: the ACK is all.
                     break;
             }

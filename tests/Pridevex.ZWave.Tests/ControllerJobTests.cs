@@ -48,6 +48,8 @@ namespace Pridevex.ZWave.Tests
             Assert.False(app.ControllerIsSuc);
 
             app.ZWaveSerialApiGetCapabilities();
+            // The role flags come from the controller capabilities alone.
+            Assert.True(app.ControllerIsRealPrimary);
             Assert.True(app.IsSupportedSerialCmd(0x13));
             Assert.False(app.IsSupportedSerialCmd(0x11));
             Assert.Contains("CmdZWaveSendData,", app.ZWaveSupportedSerialCmds());
@@ -156,7 +158,12 @@ namespace Pridevex.ZWave.Tests
         {
             Assert.Equal(TXStatus.CompleteOk, app.ZWaveStoreNodeInfo(5, new Node(5, 0x80, 0x16, 0, 0x04, 0x11, 0x01)));
             Assert.Equal(0x11, app.ZWaveGetNodeProtocolInfo(5).Generic);
-            Assert.True(app.ZWaveStoreHomeId(0x01020304, 1));
+            Assert.True(app.ZWaveStoreHomeId(0x0BADF00D, 9));
+            int homeId;
+            byte nodeId;
+            app.ZWaveMemoryGetId(out homeId, out nodeId);
+            Assert.Equal(0x0BADF00D, homeId);
+            Assert.Equal(9, nodeId);
         }
     }
 
