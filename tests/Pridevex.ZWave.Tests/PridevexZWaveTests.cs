@@ -60,6 +60,9 @@ namespace Pridevex.ZWave.Tests
             Assert.Empty(store.CmdClasses(2));
             Assert.Empty(NewStore(2).CmdClasses(5));
             Assert.All(storage, b => Assert.Equal(0, b));
+            // The cleared store no longer holds the class, so storing it writes the table again.
+            Assert.True(store.Store(16, 0x25));
+            Assert.Equal(new byte[] { 0x25 }, NewStore(2).CmdClasses(16));
         }
     }
 
@@ -196,12 +199,15 @@ namespace Pridevex.ZWave.Tests
     public class SerialApiParserTests
     {
         [Fact]
-        public void SendDataIsReadInBothDirections()
+        public void SendDataAndGetRandomAreReadInBothDirections()
         {
             Assert.Equal("nodeID=02; pData=20 01 FF ; txOptions=05; funcID=0A; ",
                 SerialApiParser.GetParameterString(0x13, new byte[] { 0x02, 0x03, 0x20, 0x01, 0xFF, 0x05, 0x0A }, true, true));
             Assert.Equal("RetVal=01; ", SerialApiParser.GetParameterString(0x13, new byte[] { 0x01 }, false, false));
             Assert.Equal("funcID=0A; txStatus=00; ", SerialApiParser.GetParameterString(0x13, new byte[] { 0x0A, 0x00 }, false, true));
+            Assert.Equal("noRandomBytes=03; ", SerialApiParser.GetParameterString(0x1C, new byte[] { 0x03 }, true, true));
+            Assert.Equal("randomGenerationSuccess=01; noRandomGenerated=A1 B2 C3 ; ",
+                SerialApiParser.GetParameterString(0x1C, new byte[] { 0x01, 0x03, 0xA1, 0xB2, 0xC3 }, false, false));
         }
 
         [Fact]

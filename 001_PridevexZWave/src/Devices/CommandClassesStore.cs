@@ -233,7 +233,8 @@ namespace Pridevex.ZWave.Devices
 		}
 		public void ClearEEPROMData()
 		{
-			// Masks are cleared only after Load; the stored class table is zeroed either way.
+			// Masks are cleared only after Load; the class table, this copy and the stored one,
+			// is zeroed either way.
 			if (NodeMask != null)
 			{
 				for (int i = 0; i < EEP_MAX_CLASSES; i ++)
@@ -250,13 +251,13 @@ namespace Pridevex.ZWave.Devices
 				}
 			}
 
-			byte[] cmdClasses = new byte[EEP_MAX_CLASSES];
+			storedClasses = new byte[EEP_MAX_CLASSES];
 			if (UsingExternalStorage == false)
-				mController.Memory.PutBuffer(EEPROM_START,cmdClasses, EEP_MAX_CLASSES);
+				mController.Memory.PutBuffer(EEPROM_START,storedClasses, EEP_MAX_CLASSES);
 			else
 			{
 				if (PutExternalStorageBuffer != null)
-					PutExternalStorageBuffer((uint)EEPROM_START, cmdClasses, EEP_MAX_CLASSES);
+					PutExternalStorageBuffer((uint)EEPROM_START, storedClasses, EEP_MAX_CLASSES);
 			}
 		}
 

@@ -429,11 +429,10 @@ namespace Pridevex.ZWave.Logging
                                     sb.Append(String.Format("randomGenerationSuccess={0}; ", Tools.GetHex(payload[0])));
                                     // randombytes count
                                     sb.Append(String.Format("noRandomGenerated="));
-                                    // The byte at payload[1] is used as the loop bound, and output
-                                    // starts at that same index.
+                                    // payload[1] is the count; the random bytes follow it.
                                     for (int i = 0; i < payload[1]; i++)
                                     {
-                                        sb.Append(String.Format("{0} ", Tools.GetHex(payload[i + 1])));
+                                        sb.Append(String.Format("{0} ", Tools.GetHex(payload[i + 2])));
                                     }
                                     sb.Append(String.Format("; "));
                                 }
