@@ -203,11 +203,11 @@ namespace ZWaveControllerStandIn
 
         /// <summary>
         /// Sends frames the device makes on its own after the host has taken its reply, a short
-        /// while apart.
+        /// while apart. A thread of its own, so that its waits hold no thread of the host's pool.
         /// </summary>
         void Later(params Action[] steps)
         {
-            ThreadPool.QueueUserWorkItem(_ =>
+            Thread later = new Thread(() =>
             {
                 foreach (Action step in steps)
                 {
@@ -216,6 +216,8 @@ namespace ZWaveControllerStandIn
                         step();
                 }
             });
+            later.IsBackground = true;
+            later.Start();
         }
 
         #endregion

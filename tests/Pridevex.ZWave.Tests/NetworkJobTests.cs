@@ -293,10 +293,11 @@ namespace Pridevex.ZWave.Tests
             byte[] mask = { 0x06 };
             Assert.Equal(1, app.ZWaveTest(1, 10, 4, 2, TXOption.TransmitOptionAcknowledge, 0, mask));
             WaitFor(() => events.Tests.Count == 5);
-            TestEventArgs[] reports = events.Tests.ToArray();
-            Assert.Equal(new byte[] { 2, 3, 2, 3, 0 }, reports.Select(r => r.NodeId));
-            Assert.Equal(new byte[] { 0, 1, 0, 1, 0 }, reports.Select(r => r.Status));
-            Assert.Equal(1, reports[4].GetState);
+            // Events are raised on the thread pool, in no fixed order.
+            TestEventArgs[] reports = events.Tests.OrderBy(r => r.NodeId).ToArray();
+            Assert.Equal(new byte[] { 0, 2, 2, 3, 3 }, reports.Select(r => r.NodeId));
+            Assert.Equal(new byte[] { 0, 0, 0, 1, 1 }, reports.Select(r => r.Status));
+            Assert.Equal(1, reports[0].GetState);
             Assert.All(reports, r => Assert.Equal(1, r.GetCommand));
         }
 
