@@ -134,6 +134,11 @@ namespace Pridevex.ZWave.Tests
             for (int i = 0; i < 200 && !(File.Exists("log.txt") && ReadShared("log.txt").Contains(expected)); i++)
                 Thread.Sleep(10);
             Assert.Contains(expected, ReadShared("log.txt"));
+
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            ZWaveLogging.GetInstance("FrameLayer", false).Backup(folder);
+            Assert.Contains(expected, ReadShared(Path.Combine(folder, "log.txt")));
+            Directory.Delete(folder, true);
         }
 
         private static string ReadShared(string path)

@@ -413,15 +413,9 @@ namespace Pridevex.ZWave.Logging
             }
 
 
-            StringBuilder builder = new StringBuilder();
-
-            builder.Append(path);
-            builder.Append("\\");
-            builder.Append(logFilePath);
-
             // The copy fails if a backup of the same name already exists in path, because
             // File.Copy is called without overwrite.
-            System.IO.File.Copy(logFilePath, builder.ToString());
+            System.IO.File.Copy(logFilePath, System.IO.Path.Combine(path, logFilePath));
         }
 
         private static bool FileCreated = false;
