@@ -470,6 +470,7 @@ namespace ZWaveControllerStandIn
                 case 0x42: // SetDefault: a new network holding the controller alone
                     HomeId = (uint)new Random().Next() | 0x80000000;
                     Nodes.Clear();
+                    OwnId = 0x01;
                     Nodes[OwnId] = new Device(OwnId, 0x80, 0x02, 0x02, 0x01, 0x20, 0x86);
                     SucNodeId = 0;
                     Request(cmd, f);

@@ -78,9 +78,8 @@ namespace Pridevex.ZWave.Logging
                     // Day and month come first and the year is left out, so a file archived on the
                     // same day and second in a later year gets the same name and CopyTo throws.
                     string archiveFileName = string.Format(CultureInfo.InvariantCulture, "{0:00}-{1:00}-{2:00}_{3:00}_{4:00}.txt", time.Day, time.Month, time.Hour, time.Minute, time.Second);
-                    // current_path is empty, so the archive name becomes "\" plus the name, which
-                    // resolves to the root of the current drive rather than the working directory.
-                    logFile.CopyTo(current_path +"\\" +archiveFileName );
+                    // current_path is empty, so the archive lands in the working directory.
+                    logFile.CopyTo(System.IO.Path.Combine(current_path, archiveFileName));
                     logFile.Delete();
                 }
                 // Only the first instance created through GetInstance, or one made with the public
