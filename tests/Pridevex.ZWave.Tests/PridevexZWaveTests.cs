@@ -193,6 +193,9 @@ namespace Pridevex.ZWave.Tests
             list.Clear();
             WaitForCount(0);
             Assert.All(changedOn, id => Assert.Equal(context.Thread.ManagedThreadId, id));
+            // AddNew hands back the item it made, though the insert itself is queued.
+            Assert.Equal(0, list.AddNew());
+            WaitForCount(1);
         }
     }
 
@@ -208,6 +211,8 @@ namespace Pridevex.ZWave.Tests
             Assert.Equal("noRandomBytes=03; ", SerialApiParser.GetParameterString(0x1C, new byte[] { 0x03 }, true, true));
             Assert.Equal("randomGenerationSuccess=01; noRandomGenerated=A1 B2 C3 ; ",
                 SerialApiParser.GetParameterString(0x1C, new byte[] { 0x01, 0x03, 0xA1, 0xB2, 0xC3 }, false, false));
+            Assert.Equal("pNodeIDList=002 009 ; pData=20 01 FF ; txOptions=05; funcID=0A; ",
+                SerialApiParser.GetParameterString(0x14, new byte[] { 0x02, 0x02, 0x09, 0x03, 0x20, 0x01, 0xFF, 0x05, 0x0A }, true, true));
         }
 
         [Fact]

@@ -82,7 +82,8 @@ namespace Pridevex.ZWave.Devices
 				// returned.
 				if (emptyIndex < EEP_MAX_CLASSES)
 				{
-					StoreClassIndex((byte)emptyIndex, cmdClass);//Store class
+					if (!StoreClassIndex((byte)emptyIndex, cmdClass))//Store class
+						return false;
 					// A newly assigned slot must start with no nodes before this one is added.
 					NodeMask[emptyIndex].ZWaveNodeMaskClear();
 					StoreNodeMaskByte(nodeId,(byte)emptyIndex,true);//Add support for this class
@@ -98,7 +99,7 @@ namespace Pridevex.ZWave.Devices
 		//####################################################################
 		//### PRIVATE METHODS
 		//####################################################################
-		void StoreClassIndex(byte index, byte cmdClass) // Only internal use!!!
+		bool StoreClassIndex(byte index, byte cmdClass) // Only internal use!!!
 		{
 			storedClasses[index] = cmdClass;
 			try
@@ -114,7 +115,9 @@ namespace Pridevex.ZWave.Devices
 			catch (Exception e)
 			{
 				Console.WriteLine(e.Message.ToString());
+				return false;
 			}
+			return true;
 		}
 		void StoreNodeMaskByte(byte nodeId, byte index , bool val) //Only internal use! , builds in start address of NodeMasks again!
 		{

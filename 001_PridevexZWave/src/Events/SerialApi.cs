@@ -219,16 +219,28 @@ namespace Pridevex.ZWave.Logging
 
         private void bgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-
+            // An item enqueued after the worker's loop found the queue empty, while IsBusy was
+            // still true, is applied by a new run.
+            lock (lockObject)
+            {
+                if (innerQueue.Count > 0 && !bgWorker.IsBusy)
+                    bgWorker.RunWorkerAsync();
+            }
         }
 
         private void bgWorker_DoWork(object sender, DoWorkEventArgs e)
         {
             // Runs on the worker thread; each Send blocks until the context has applied that
             // transaction, so queued operations reach the list one at a time in FIFO order.
-            while (innerQueue.Count > 0)
+            while (true)
             {
-                DataTransaction dataTransaction = innerQueue.Dequeue();
+                DataTransaction dataTransaction;
+                lock (lockObject)
+                {
+                    if (innerQueue.Count == 0)
+                        break;
+                    dataTransaction = innerQueue.Dequeue();
+                }
                 mSyncContext.Send(mUpdateCallback, dataTransaction);
             }
         }
@@ -310,28 +322,32 @@ namespace Pridevex.ZWave.Logging
         /// <param name="dataTransaction">The transaction to execute on the synchronization context.</param>
         private void SyncSend(DataTransaction dataTransaction)
         {
-            // Count and its result are never queued: the caller reads TransactionResult straight
-            // after this returns, so a GetCount must run through a blocking Send.
-            if (IsQueuedModel && dataTransaction.DataOperationKind != DataOperationKind.GetCount)
+            // Count, AddNew and their results are never queued: the caller reads
+            // TransactionResult straight after this returns, so they run through a blocking Send.
+            if (IsQueuedModel && dataTransaction.DataOperationKind != DataOperationKind.GetCount
+                && dataTransaction.DataOperationKind != DataOperationKind.AddNewItem)
             {
-                // A queued Clear would discard everything still waiting anyway, so pending
-                // transactions are dropped before it is enqueued.
-                if (dataTransaction.DataOperationKind == DataOperationKind.Clear)
+                lock (lockObject)
                 {
-                    innerQueue.Clear();
-                }
+                    // A queued Clear would discard everything still waiting anyway, so pending
+                    // transactions are dropped before it is enqueued.
+                    if (dataTransaction.DataOperationKind == DataOperationKind.Clear)
+                    {
+                        innerQueue.Clear();
+                    }
 
-                innerQueue.Enqueue(dataTransaction);
-                // If the worker is already running, its DoWork loop keeps dequeuing until the
-                // queue is empty, so the new item is still applied, in order, behind the earlier
-                // ones.
-                if (!bgWorker.IsBusy)
-                {
-                    bgWorker.RunWorkerAsync();
-                }
-                else
-                {
-                    System.Diagnostics.Debug.WriteLine("isBusy=true");
+                    innerQueue.Enqueue(dataTransaction);
+                    // If the worker is already running, its DoWork loop keeps dequeuing until the
+                    // queue is empty, or its completion starts it again, so the new item is still
+                    // applied, in order, behind the earlier ones.
+                    if (!bgWorker.IsBusy)
+                    {
+                        bgWorker.RunWorkerAsync();
+                    }
+                    else
+                    {
+                        System.Diagnostics.Debug.WriteLine("isBusy=true");
+                    }
                 }
             }
             else

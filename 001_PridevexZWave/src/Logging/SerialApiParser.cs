@@ -349,10 +349,10 @@ namespace Pridevex.ZWave.Logging
                                             }
                                             sb.Append(String.Format("; "));
                                         }
-                                        // txOptions
-                                        sb.Append(String.Format("txOptions={0}; ", Tools.GetHex(payload[2 + payload[0] + payload[1]])));
+                                        // txOptions and funcID follow the data, whose length is at payload[1 + K]
+                                        sb.Append(String.Format("txOptions={0}; ", Tools.GetHex(payload[2 + payload[0] + payload[1 + payload[0]]])));
                                         // funcID
-                                        sb.Append(String.Format("funcID={0}; ", Tools.GetHex(payload[3 + payload[0] + payload[1]])));
+                                        sb.Append(String.Format("funcID={0}; ", Tools.GetHex(payload[3 + payload[0] + payload[1 + payload[0]]])));
                                     }
                                 }
                                 else
