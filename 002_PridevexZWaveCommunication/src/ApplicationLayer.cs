@@ -4,6 +4,7 @@ using System.Text;
 using System.Reflection;
 using System.Diagnostics;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Pridevex.ZWave.Communication
 {
@@ -173,6 +174,8 @@ namespace Pridevex.ZWave.Communication
 
 		private Timer waitForNodeInfoTimer = null;
 
+		private Task packetHandling = Task.CompletedTask;
+
         #endregion
 
 		#region ctor/IDisposable implementation
@@ -200,6 +203,8 @@ namespace Pridevex.ZWave.Communication
         {
             if (!disposed)
             {
+                // An open controller is closed, which ends its line and receive thread.
+                Close();
                 if (waitForNodeInfoTimer != null)
                     waitForNodeInfoTimer.Dispose();
                 disposed = true;
@@ -320,9 +325,9 @@ namespace Pridevex.ZWave.Communication
             cmdptr.packet = packet;
 
             // Events are raised on a thread-pool thread, so handlers run off the session layer's
-            // receive thread. Ordering between consecutive packets is not guaranteed, and handlers
-            // may run concurrently with each other.
-            ThreadPool.QueueUserWorkItem(new WaitCallback(DataPacketRX_CF), cmdptr);
+            // receive thread. Each packet is handled after the one before it, so handlers run in
+            // arrival order and never concurrently with each other.
+            packetHandling = packetHandling.ContinueWith(t => DataPacketRX_CF(cmdptr), TaskScheduler.Default);
         }
 		/// <summary>
 		/// This is the Data Packet Received Call Function which should only be
@@ -439,11 +444,10 @@ namespace Pridevex.ZWave.Communication
                             break;
 
                         case NodeStatus.Done:
-                            // removedNode keeps its previous value when the id is not in the
-                            // table, so the event can report a node from an earlier removal, or
-                            // null.
+                            // The event carries null when the id is not in the table.
                             byte nid = payload[2];
 
+                            removedNode = null;
                             if (nodeTable.contains(nid))
                             {
                                 removedNode = nodeTable.get(nid);
@@ -665,13 +669,14 @@ namespace Pridevex.ZWave.Communication
 
         /// <summary>
         /// Updates the cached node from a node-info update (generic at [4], specific at [5],
-        /// classes from [6]). It then cancels the wait and raises RequestNodeInfoEvent. The node
-        /// must already be in the table, otherwise the first assignment throws
-        /// NullReferenceException.
+        /// classes from [6]). It then cancels the wait and raises RequestNodeInfoEvent. A node not
+        /// yet in the table is added, with the basic type at [3].
         /// </summary>
         private void RequestNodeInfo(byte[] payload, byte nid)
         {
             Node node = nodeTable.get(nid);
+            if (node == null)
+                node = new Node(nid, 0, 0, 0, payload[3], payload[4], payload[5]);
             node.Generic = payload[4];
             node.Specific = payload[5];
             if (payload.Length > 6)
@@ -857,9 +862,8 @@ namespace Pridevex.ZWave.Communication
 
             if (serialCapabilityMask != null)
             {
-                // Starts at 1 because id 0 has no bit. The upper bound stops one id short of
-                // Length*8.
-                for (int i = 1; i < serialCapabilityMask.Length * 8; i++)
+                // Starts at 1 because id 0 has no bit; the last bit is id Length*8.
+                for (int i = 1; i <= serialCapabilityMask.Length * 8; i++)
                 {
                     if (serialCapabilityMask.ZWaveNodeMaskNodeIn((Byte)i))
                     {
@@ -1028,11 +1032,9 @@ namespace Pridevex.ZWave.Communication
             // Up to three frames are gathered, and the byte array lists the accepted callback
             // status values. The 60-second limit is fixed here.
             TXStatus status = sessionLayer.RequestWithVariableResponses(DataFrame.CommandType.CmdZWaveRediscoveryNeeded, req, ref res, new byte[] { 0x01, 0x04 }, true, 60000);
-            // res[1] is read before the status is checked, so a failed or timed-out request can
-            // throw here.
-            ZWaveRediscoveryNeededReturnValue rstatus = (ZWaveRediscoveryNeededReturnValue)res[1].GetPayload()[0];
             if (status == TXStatus.CompleteOk)
             {
+                ZWaveRediscoveryNeededReturnValue rstatus = (ZWaveRediscoveryNeededReturnValue)res[1].GetPayload()[0];
                 if (rstatus == ZWaveRediscoveryNeededReturnValue.LostAccepted)
                     return (ZWaveRediscoveryNeededReturnValue)res[2].GetPayload()[0];
                 else
@@ -1215,8 +1217,10 @@ namespace Pridevex.ZWave.Communication
                 _requestNodeInfo = true;
                 TimerCallback timercallback = new TimerCallback(waitForNodeInfocallbackHandler);
                 // A one-shot timer fires after TIMEOUT ms and raises RequestNodeInfoEvent with a
-                // null node. Calling again replaces the field without disposing the earlier timer.
-                waitForNodeInfoTimer = new Timer(timercallback, this, TIMEOUT, Timeout.Infinite);
+                // null node. Calling again replaces the earlier timer.
+                if (waitForNodeInfoTimer != null)
+                    waitForNodeInfoTimer.Dispose();
+                waitForNodeInfoTimer = new Timer(timercallback, null, TIMEOUT, Timeout.Infinite);
             }
             return status;
         }
@@ -1564,10 +1568,11 @@ namespace Pridevex.ZWave.Communication
         /// <example>ZWaveMemoryPutByte(0000,pb,4) results in [0x00][0x00][0x00][0x04][pb0][pb1][pb2][pb3].</example> 
         public void ZWaveMemoryPutBuffer(uint offset, byte[] buffer, uint length)
         {
-            // Only the length field is clamped. The whole buffer is still appended, so a longer
-            // array sends more bytes than the header states.
+            // The length is clamped to 66, and to the buffer; only that many bytes are sent.
             if (length > 66)
                 length = 66;
+            if (length > buffer.Length)
+                length = (uint)buffer.Length;
 
             DataPacket[] res = new DataPacket[2];
             DataPacket req = new DataPacket();
@@ -1578,7 +1583,7 @@ namespace Pridevex.ZWave.Communication
             req.AddPayload((byte)(offset & 0xFF));
             req.AddPayload((byte)(length >> 8));
             req.AddPayload((byte)(length & 0xFF));
-            req.AddPayload(buffer);
+            req.AddPayload(new ArraySegment<byte>(buffer, 0, (int)length).ToArray());
 
             TXStatus status = sessionLayer.RequestWithMultipleResponses(DataFrame.CommandType.CmdMemoryPutBuffer, req, ref res, true);
             if (status != TXStatus.CompleteOk)
@@ -2146,9 +2151,8 @@ namespace Pridevex.ZWave.Communication
             req.AddPayload((byte)txOptions);
 
             TXStatus status = sessionLayer.RequestWithResponse(DataFrame.CommandType.CmdZWaveSendNodeInformation, req, out res, true);
-            // The payload is read only when the status is not CompleteOk, so a failed exchange may
-            // have no payload to read.
-            if (status != TXStatus.CompleteOk)
+            // The callback's transmit status once the exchange succeeded, else the session's.
+            if (status == TXStatus.CompleteOk)
             {
                 return (TXStatus)res.GetPayload()[0];
             }
@@ -2218,9 +2222,12 @@ namespace Pridevex.ZWave.Communication
             req.AddPayload(nodeId);
 
             TXStatus status = sessionLayer.RequestWithVariableReturnsAndResponses(DataFrame.CommandType.CmdZWaveRemoveFailedNodeId, req, ref res, new byte[] { 0x01, 0x02, 0x04, 0x05, 0x08, 0x10 }, true, TIMEOUT);
+            // A break value ends the exchange with CompleteFail; no answer, or a stale one, fails.
+            if (status == TXStatus.NoAcknowledge || status == TXStatus.ResMissing)
+                throw new ApplicationLayerException("CMD_ZWaveREMOVE_FAILED_NODE_ID");
 
             // res[0] byte 0 of zero means the removal started. Callback byte 1 then drops the node
-            // from the cache. The catch covers a callback frame that never arrived.
+            // from the cache.
             if (res[0].GetPayload()[0] == 0)
             {
                 try
@@ -2473,7 +2480,7 @@ namespace Pridevex.ZWave.Communication
             }
 
             TXStatus status;
-            // On a non-bridge library nothing is sent and CompleteOk is still returned.
+            // On a non-bridge library nothing is sent and CompleteFail is returned.
             if (libraryType.lib == Library.ControllerBridgeLib)
             {
                 DataPacket[] res = new DataPacket[2];
@@ -2492,7 +2499,7 @@ namespace Pridevex.ZWave.Communication
                 }
             }
             else
-                status = TXStatus.CompleteOk;
+                status = TXStatus.CompleteFail;
             return status;
         }
 
@@ -2529,7 +2536,7 @@ namespace Pridevex.ZWave.Communication
                 }
             }
             else
-                status = TXStatus.CompleteOk;
+                status = TXStatus.CompleteFail;
             return status;
         }
 

@@ -384,7 +384,11 @@ namespace Pridevex.ZWave.Communication
         /// </returns>
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            // Built from what == compares, so equal frames hash alike.
+            int hash = ((byte)type << 8) | (byte)cmd;
+            for (int i = 0; i < this.payloadIdx; i++)
+                hash = hash * 31 + this.payloadBuffer[i];
+            return hash;
         }
 
         /// <summary>
@@ -468,10 +472,9 @@ namespace Pridevex.ZWave.Communication
         public static bool operator ==(DataFrame df1, DataFrame df2)
         {
             // Both operands are cast to Object so that the null tests do not call this operator
-            // again and recurse. Any null operand gives false, even when both are null, so !=
-            // returns true in that case.
+            // again and recurse. Two nulls are equal; a null and a frame are not.
             if (((Object)df1) == null || ((Object)df2) == null)
-                return false;
+                return ((Object)df1) == ((Object)df2);
 
             if (df1.Type != df2.Type)
                 return false;

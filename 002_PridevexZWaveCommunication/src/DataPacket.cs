@@ -110,14 +110,14 @@ namespace Pridevex.ZWave.Communication
 
 		#region Operator overloading
 		/// <summary>
-		/// Two null references compare unequal here, so a == null is false even when a is null.
+		/// Two null references are equal; a null and a packet are not.
 		/// </summary>
 		public static bool operator ==(DataPacket dp1, DataPacket dp2)
 		{
 			// Both must be non-null
 			if ((object)dp1 == null || (object)dp2 == null) 
 			{
-				return false;
+				return (object)dp1 == (object)dp2;
 			}
 			// and have the same number of bytes
 			if (dp1.Length != dp2.Length) 
@@ -150,9 +150,11 @@ namespace Pridevex.ZWave.Communication
 
 		public override int GetHashCode()
 		{
-			// Hash is per instance, so packets equal by content can hash differently in
-			// dictionaries.
-			return base.GetHashCode();
+			// Built from the bytes == compares, so equal packets hash alike.
+			int hash = idx;
+			for (int i = 0; i < idx; i++)
+				hash = hash * 31 + buffer[i];
+			return hash;
 		}
 
 		#endregion Operator overloading

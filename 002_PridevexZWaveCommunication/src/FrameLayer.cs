@@ -213,6 +213,7 @@ namespace Pridevex.ZWave.Communication
 			this.active = true;
 			
 			// Start receive thread and wait for it to start.
+			threadStarted.Reset();
 			this.receiveThread = new Thread(new ThreadStart(this.ReceiveThread));
 			// Highest priority lets the thread answer ACK/NAK quickly, before the controller times
 			// out.
@@ -295,14 +296,13 @@ namespace Pridevex.ZWave.Communication
 			}
 			catch (ITransportLayerException e)
 			{
-				// Transport errors are rethrown as FrameLayerException; only the message text is
-				// kept.
-				throw new FrameLayerException("Error in ITransportLayer: " + e.Message);
+				// Transport errors are rethrown as FrameLayerException, the original inside.
+				throw new FrameLayerException("Error in ITransportLayer: " + e.Message, e);
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
-				// Any other failure is reported only as a false result.
-				System.Console.WriteLine("");
+				// Any other failure is printed and reported as a false result.
+				System.Console.WriteLine(e.Message);
 				return false;
 			}
 		}
@@ -343,8 +343,16 @@ namespace Pridevex.ZWave.Communication
 			// This runs on a thread-pool thread, so it competes with the receive thread for
 			// lock(this).
 			this.log.Write(resourceManager.GetString("Retransmission"));
-			// A timeout counts as a retry, so it moves the frame toward being dropped.
-			this.CheckRetransmission(true);
+			// A timeout counts as a retry, so it moves the frame toward being dropped. A failed
+			// resend, as after Close, is logged by CheckRetransmission and ends here, since no
+			// caller waits on this thread.
+			try
+			{
+				this.CheckRetransmission(true);
+			}
+			catch (Exception)
+			{
+			}
 		}
 		
 		/// <summary>
@@ -443,7 +451,7 @@ namespace Pridevex.ZWave.Communication
 			catch
 			{
 				this.log.Write(this.resourceManager.GetString("CheckRetransmissionException"));
-				// The exception is logged and thrown again, so it reaches the timer thread or the
+				// The exception is logged and thrown again, so it reaches the timer callback or the
 				// parser that called this.
 				throw;
 			}
@@ -666,6 +674,9 @@ namespace Pridevex.ZWave.Communication
             // Check to see if Dispose has already been called.
             if (!this.disposed)
             {
+                // An open frame layer is closed first, which ends its transport and receive thread.
+                if (this.active)
+                    this.Close();
                 // Release unmanaged resources. If disposing is false, 
                 // only the following code is executed.
                 this.threadStarted.Close();

@@ -140,13 +140,12 @@ namespace Pridevex.ZWave.Communication
             }
             catch (FrameLayerException exp)
             {
-                throw new FrameLayerException("Error in RequestWithNoRepsonse :" + exp.Message);
+                throw new FrameLayerException("Error in RequestWithNoRepsonse :" + exp.Message, exp);
             }
             catch(Exception e)
             {
                 System.Console.WriteLine(e.Message);
-                // "throw e" resets the stack trace to this line.
-                throw e;
+                throw;
             }
 
         }
@@ -182,11 +181,11 @@ namespace Pridevex.ZWave.Communication
                 throw new ArgumentNullException("request");
             }
 
-            // IsReady is cleared before the lock is taken, so a second caller waiting here has
-            // already set it to false while the first call is still running.
-            IsReady = false;
             lock (this)
             {
+                // IsReady is cleared once the lock is held, so a call that ends while another
+                // waits for the lock does not leave it false, and the waiting one clears it again.
+                IsReady = false;
                 if (sequenceCheck)
                 {
                     // Post-increment gives the request the current number; the setter then wraps
@@ -214,13 +213,14 @@ namespace Pridevex.ZWave.Communication
                 // Wait for the response packet
                 if (queue.Dequeue(timeout, ref response))
                 {
-                    // After a reply the command is set to None, so later frames of the same type
-                    // go to the async callback; the multi-response methods leave it set.
+                    // After a reply, or none, the command is set to None, so later frames of the
+                    // same type go to the async callback, as in RequestWithMultipleResponses.
                     command = DataFrame.CommandType.None;
 
                     // A mismatched sequence returns ResMissing but the stale response is still
-                    // passed out.
-                    if (sequenceCheck && response.SequenceNumber != request.SequenceNumber)
+                    // passed out. A response with sequence number 0 is taken without a check, as
+                    // in the multi-response methods.
+                    if (sequenceCheck && response.SequenceNumber > 0 && response.SequenceNumber != request.SequenceNumber)
                     { 
                         IsReady = true;
                         return TXStatus.ResMissing; 
@@ -228,6 +228,7 @@ namespace Pridevex.ZWave.Communication
                 }
                 else
                 {
+                    command = DataFrame.CommandType.None;
                     lock (stats)
                     {
                         stats.receiveTimeouts++;
@@ -274,9 +275,9 @@ namespace Pridevex.ZWave.Communication
                 throw new ArgumentNullException("responses");
             }
             
-            IsReady = false;
             lock (this)
             {
+                IsReady = false;
                 if (sequenceCheck)
                 {
                     request.SequenceNumber = SequenceNumber++;
@@ -306,13 +307,14 @@ namespace Pridevex.ZWave.Communication
 
                             // The first response is never checked against breakVal; from the
                             // second one on, a first payload byte equal to any breakVal entry ends
-                            // the wait early with CompleteFail, and IsReady is left false.
+                            // the wait early with CompleteFail.
                             if (i > 0)
                             {
                                 for (int j = 0; j < breakVal.Length; j++)
                                 {
                                     if (responses[i].GetPayload()[0] == breakVal[j])
                                     {
+                                        IsReady = true;
                                         return TXStatus.CompleteFail;
                                     }
                                 }
@@ -347,9 +349,9 @@ namespace Pridevex.ZWave.Communication
                 throw new ArgumentNullException("responses");
             }
 
-            IsReady = false;
             lock (this)
             {
+                IsReady = false;
                 if (sequenceCheck)
                 {
                     request.SequenceNumber = SequenceNumber++;
@@ -386,6 +388,7 @@ namespace Pridevex.ZWave.Communication
                                 {
                                     if (responses[i].GetPayload()[0] == breakVal[j])
                                     {
+                                        IsReady = true;
                                         return TXStatus.CompleteFail;
                                     }
                                 }
@@ -420,9 +423,9 @@ namespace Pridevex.ZWave.Communication
                 throw new ArgumentNullException("responses");
             }
 
-            IsReady = false;
             lock (this)
             {
+                IsReady = false;
                 if (sequenceCheck)
                 {
                     request.SequenceNumber = SequenceNumber++;
@@ -449,12 +452,14 @@ namespace Pridevex.ZWave.Communication
                             responses[i].SequenceNumber > 0 &&
                             responses[i].SequenceNumber != request.SequenceNumber)
                         {
+                            command = DataFrame.CommandType.None;
                             IsReady = true;
                             return TXStatus.ResMissing;
                         }
                     }
                     else
                     {
+                        command = DataFrame.CommandType.None;
                         lock (stats)
                         {
                             stats.receiveTimeouts++;
@@ -465,6 +470,7 @@ namespace Pridevex.ZWave.Communication
                     }
                 }
 
+                command = DataFrame.CommandType.None;
                 IsReady = true;
                 return TXStatus.CompleteOk;
             }
@@ -667,14 +673,12 @@ namespace Pridevex.ZWave.Communication
         }
         public bool WaitOne(int timeout)
         {
-            // The timeout timer sets timertimeout and wakes the wait; the flag is set to false
-            // after Change, so a timeout of 0 can fire before the reset and be lost.
-            timeoutTimer.Change(timeout, -1);
+            // The timeout timer sets timertimeout and wakes the wait; the flag is cleared before
+            // the timer is started, so even a timeout of 0 is seen.
             timertimeout = false;
-            // The wait itself is capped at 1000 ms, so when no packet arrives within a second
-            // WaitOne returns true although the timer has not fired, and any timeout over 1000 ms
-            // is cut short; the caller then sees the empty queue and gives up.
-            responseEvent.WaitOne(1000);
+            timeoutTimer.Change(timeout, -1);
+            // The wait ends when a packet arrives or the timer fires.
+            responseEvent.WaitOne();
             timeoutTimer.Change(-1, -1);
             return !timertimeout;
         }

@@ -58,10 +58,10 @@ namespace Pridevex.ZWave.Communication
         {
             this.minute = (byte)dt.Minute;
             this.hour = (byte)dt.Hour;
-            // DayOfWeek gives Sunday 0 through Saturday 6. That does not follow the signed scheme
-            // described for weekday, so the two constructors can give different values for the
-            // same day.
-            this.weekday = (byte)dt.DayOfWeek;
+            // DayOfWeek gives Sunday 0 through Saturday 6: Sunday to Tuesday become +1 to +3,
+            // Wednesday the middle of the week 0, Thursday to Saturday -3 to -1.
+            int day = (int)dt.DayOfWeek;
+            this.weekday = (byte)(day < 3 ? day + 1 : day == 3 ? 0 : day - 7);
         }
     }
 }

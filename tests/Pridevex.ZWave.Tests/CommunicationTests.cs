@@ -33,6 +33,21 @@ namespace Pridevex.ZWave.Tests
             Assert.True(received.IsChecksumValid(wire[6]));
             Assert.False(received.IsChecksumValid((byte)(wire[6] ^ 1)));
         }
+
+        [Fact]
+        public void EqualFramesAndPacketsAreOneKeyAndNullEqualsNull()
+        {
+            DataFrame one = new DataFrame(), two = new DataFrame(4), none = null;
+            one.AddPayload(new byte[] { 0x02, 0x20 });
+            two.AddPayload(new byte[] { 0x02, 0x20 });
+            Assert.Single(new HashSet<DataFrame> { one, two });
+            Assert.True(none == null);
+            Assert.False(none == one);
+
+            DataPacket packet = null;
+            Assert.False(packet != null);
+            Assert.Single(new HashSet<DataPacket> { new DataPacket(new byte[] { 1, 2 }), new DataPacket(new byte[] { 1, 2 }) });
+        }
     }
 
     public class FrameLayerTests : IDisposable
@@ -124,6 +139,16 @@ namespace Pridevex.ZWave.Tests
         }
 
         [Fact]
+        public void AResendThatCannotBeWrittenEndsQuietly()
+        {
+            frameLayer.Write(Request(0x15));
+            transport.Broken = true;
+            // The ACK wait runs out and the timer's resend fails; the process goes on.
+            Thread.Sleep(2500);
+            Assert.Equal(0, frameLayer.GetStatistics().retransmittedFrames);
+        }
+
+        [Fact]
         public void TracingWritesTheResourceTextToTheLog()
         {
             frameLayer.EnableTracing(true);
@@ -141,7 +166,7 @@ namespace Pridevex.ZWave.Tests
             Directory.Delete(folder, true);
         }
 
-        private static string ReadShared(string path)
+        internal static string ReadShared(string path)
         {
             using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
             using (StreamReader r = new StreamReader(fs))
@@ -196,6 +221,23 @@ namespace Pridevex.ZWave.Tests
         }
 
         [Fact]
+        public void AReplyAfterMoreThanASecondAndAResponseFrameToASequencedRequestAreTaken()
+        {
+            transport.Replies = w =>
+            {
+                new Timer(_ => transport.Feed(FakeTransport.Frame(0x01, 0x15, 0x5A)), null, 1500, Timeout.Infinite);
+                return new[] { FakeTransport.Ack };
+            };
+            DataPacket response;
+            Assert.Equal(TXStatus.CompleteOk, session.RequestWithResponse(DataFrame.CommandType.CmdZWaveGetVersion, new DataPacket(), out response));
+            Assert.Equal(new byte[] { 0x5A }, response.GetPayload());
+
+            transport.Replies = w => new[] { FakeTransport.Ack, FakeTransport.Frame(0x01, 0x12, 0x01) };
+            Assert.Equal(TXStatus.CompleteOk, session.RequestWithResponse(DataFrame.CommandType.CmdZWaveSendNodeInformation, new DataPacket(), out response, true));
+            Assert.Throws<ArgumentNullException>(() => session.RequestWithResponse(DataFrame.CommandType.CmdZWaveGetVersion, null, out response));
+        }
+
+        [Fact]
         public void WrongFuncIdGivesResMissingAndNoReplyGivesNoAcknowledge()
         {
             transport.Replies = w => new[] { FakeTransport.Ack, FakeTransport.Frame(0x00, 0x08, (byte)(FuncId(w) + 1)) };
@@ -225,6 +267,29 @@ namespace Pridevex.ZWave.Tests
         }
     }
 
+    public class ApplicationCallbackTests
+    {
+        [Fact]
+        public void PacketsAreHandledOneAtATimeInTheirOrder()
+        {
+            ApplicationLayer app = new ApplicationLayer();
+            List<byte> seen = new List<byte>();
+            int inside = 0, overlaps = 0;
+            app.ApplicationCommandEvent += (s, e) =>
+            {
+                if (Interlocked.Increment(ref inside) > 1) Interlocked.Increment(ref overlaps);
+                Thread.Sleep(5);
+                lock (seen) seen.Add(e.GetPacket.GetPayload()[1]);
+                Interlocked.Decrement(ref inside);
+            };
+            for (int i = 0; i < 100; i++)
+                app.DataPacketReceived(DataFrame.CommandType.CmdApplicationCommandHandler, new DataPacket(new byte[] { 0x00, (byte)i, 0x02, 0x20, 0x03 }));
+            for (int i = 0; i < 300 && seen.Count < 100; i++) Thread.Sleep(10);
+            Assert.Equal(Enumerable.Range(0, 100).Select(i => (byte)i), seen);
+            Assert.Equal(0, overlaps);
+        }
+    }
+
     public class ZWaveLoggingTests
     {
         [Fact]
@@ -239,6 +304,24 @@ namespace Pridevex.ZWave.Tests
             Assert.True(one.Enable);
             Assert.False(two.Enable);
             ZWaveLogging.EnableModule("NoSuchModule", true);
+        }
+
+        [Fact]
+        public void EveryModuleWritesTheFileAndTellsItsSubscribers()
+        {
+            ZWaveLogging log = ZWaveLogging.GetInstance("TestModuleThree", true);
+            List<string> told = new List<string>();
+            log.LogEvent += line => told.Add(line);
+            string text = "line " + Guid.NewGuid().ToString("N");
+            log.Write(text);
+            Assert.EndsWith(text, Assert.Single(told));
+            string file = "";
+            for (int i = 0; i < 200 && !file.Contains(text); i++)
+            {
+                Thread.Sleep(10);
+                if (File.Exists("log.txt")) file = FrameLayerTests.ReadShared("log.txt");
+            }
+            Assert.Single(file.Split('\n'), l => l.Contains(text));
         }
     }
 }

@@ -236,6 +236,11 @@ namespace Pridevex.ZWave.Tests
             Assert.Equal(30, now.minute);
             Assert.False(app.ClockCompare(new Time(3, 14, 30)));
             Assert.True(app.ClockCompare(new Time(4, 0, 0)));
+            // In the weekday scheme Sunday is +1, Wednesday 0 and Saturday -1.
+            app.ClockSet(new Time(new DateTime(2026, 12, 13, 8, 5, 0)));
+            Assert.False(app.ClockCompare(new Time(1, 8, 5)));
+            Assert.Equal(0, new Time(new DateTime(2026, 12, 16)).weekday);
+            Assert.Equal(0xFF, new Time(new DateTime(2026, 12, 19)).weekday);
         }
     }
 
@@ -266,7 +271,7 @@ namespace Pridevex.ZWave.Tests
         public void ARequestNobodyAnswersFails()
         {
             device.Stop();
-            Assert.Equal(TXStatus.NoAcknowledge, app.ZWaveSendData(2, new byte[] { 0x20, 0x02 }, TXOption.TransmitOptionAcknowledge));
+            Assert.Equal(TXStatus.NoAcknowledge, app.ZWaveSendData(2, new byte[] { 0x20, 0x02 }, TXOption.TransmitOptionAcknowledge, 500));
             int homeId;
             byte id;
             Assert.Throws<ApplicationLayerException>(() => app.ZWaveMemoryGetId(out homeId, out id));

@@ -17,12 +17,15 @@ namespace Pridevex.ZWave.Tests
         private BlockingCollection<byte[]> input = new BlockingCollection<byte[]>();
         public readonly List<byte[]> Written = new List<byte[]>();
         public Func<byte[], IEnumerable<byte[]>> Replies;
+        /// <summary>When set, Write fails as a closed port does.</summary>
+        public bool Broken;
 
         public void Open(string connectionString) { }
         public void Close() { input.CompleteAdding(); }
 
         public int Write(byte[] buffer)
         {
+            if (Broken) throw new ITransportLayerException("port closed");
             lock (Written) Written.Add((byte[])buffer.Clone());
             if (Replies != null && buffer.Length > 1)
                 foreach (byte[] reply in Replies(buffer)) Feed(reply);

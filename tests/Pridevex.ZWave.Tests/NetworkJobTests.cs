@@ -118,8 +118,16 @@ namespace Pridevex.ZWave.Tests
             WaitFor(() => events.NodeInfos.Count == 2);
             Assert.Null(events.NodeInfos[1].Node);
 
+            // A node the table does not hold yet is added with its info.
+            app.NodeRemove(2);
+            app.ZWaveRequestNodeInfo(2);
+            WaitFor(() => events.NodeInfos.Count == 3);
+            Assert.Equal(0x10, events.NodeInfos[2].Node.Generic);
+            Assert.Equal(new byte[] { 0x20, 0x25, 0x86 }, app.GetNode(2).SupportedCmdClasses);
+
             app.ZWaveSetNodeInformation(0x01, 0x02, 0x07, new byte[] { 0x20, 0x72 });
             Assert.Equal(TXStatus.CompleteOk, app.ZWaveSendNodeInformation(0xFF, TXOption.TransmitOptionNone));
+            Assert.Equal(TXStatus.CompleteNoAcknowledge, app.ZWaveSendNodeInformation(9, TXOption.TransmitOptionNone));
             Assert.Equal(0x07, app.ZWaveGetNodeProtocolInfo(1).Specific);
             Assert.Equal(new byte[] { 0x20, 0x72 }, device.Nodes[1].Classes);
         }
@@ -272,7 +280,7 @@ namespace Pridevex.ZWave.Tests
             app.ZWaveVersion();
             app.EnumerateNodes();
             Assert.False(app.ZWaveSetSlaveLearnMode(0, (byte)SlaveLearnMode.VirtualSlaveLearnModeAdd));
-            Assert.Equal(TXStatus.CompleteOk, app.ZWaveSendSlaveData(4, 2, new byte[] { 0x20 }, TXOption.TransmitOptionNone));
+            Assert.Equal(TXStatus.CompleteFail, app.ZWaveSendSlaveData(4, 2, new byte[] { 0x20 }, TXOption.TransmitOptionNone));
             Assert.False(app.ZWaveGetVirtualNodes().Get(4));
             Assert.False(app.ZWaveIsVirtualNode(2));
             Assert.Equal(3, device.Nodes.Count);

@@ -28,7 +28,8 @@ namespace Pridevex.ZWave.Logging
 
         private LogEventHandler logHandlers;
         private Mutex mutexLog=new Mutex();
-        private Mutex mutexFileLog=new Mutex();
+        // One file, so one lock for the writes of every instance.
+        private static Mutex mutexFileLog=new Mutex();
         private long _logMaxSize = 1000000;
 
         private bool writeCompleted=true;
@@ -63,15 +64,13 @@ namespace Pridevex.ZWave.Logging
         {
             this.module = module;
             this.enable = enable;
+            // The live log file is always the relative "log.txt", resolved against the process
+            // working directory, so two processes started in the same directory share one file.
+            logFile = new System.IO.FileInfo(logFilePath);
 
 
             if (!FileCreated)
             {
-                // The live log file is always the relative "log.txt", resolved against the process
-                // working directory, so two processes started in the same directory share one
-                // file.
-                logFile = new System.IO.FileInfo(logFilePath);
-
                 if (logFile.Exists)
                 {
                     DateTime time = DateTime.Now;
@@ -82,20 +81,19 @@ namespace Pridevex.ZWave.Logging
                     logFile.CopyTo(System.IO.Path.Combine(current_path, archiveFileName));
                     logFile.Delete();
                 }
-                // Only the first instance created through GetInstance, or one made with the public
-                // constructor, gets LogFileWrite attached; later modules hold no handler, so Write
-                // on them formats nothing and does nothing.
-                LogEvent += new LogEventHandler(LogFileWrite);
                 
                 // FileCreated is static and never reset, so the startup archive happens at most
                 // once per process.
                 FileCreated = true;
             }
+            // Every module writes its lines to the one log file.
+            LogEvent += new LogEventHandler(LogFileWrite);
         }
 
         //Constructor
         public ZWaveLogging()
         {
+            enable = true;
             logFile = new System.IO.FileInfo(logFilePath);
             LogEvent += new LogEventHandler(LogFileWrite);
         }
@@ -145,17 +143,18 @@ namespace Pridevex.ZWave.Logging
             }
 
             // Keys are lower-cased, so "SessionLayer" and "sessionlayer" map to the same instance,
-            // and the enable argument only takes effect on the call that creates it.
-            if (logTable.ContainsKey(module.ToLower(CultureInfo.CurrentCulture)))
-                return (ZWaveLogging)logTable[module.ToLower(CultureInfo.CurrentCulture)];
-            else
+            // and the enable argument only takes effect on the call that creates it. The lock
+            // makes two threads asking for a new module get the same instance.
+            lock (logTable)
             {
-                ZWaveLogging log = new ZWaveLogging(module, enable);
-                // logTable is a plain Hashtable with no lock, so two threads asking for a new
-                // module at the same moment can both miss and the second Add throws on the
-                // duplicate key.
-                logTable.Add(module.ToLower(CultureInfo.CurrentCulture), log);
-                return log;
+                if (logTable.ContainsKey(module.ToLower(CultureInfo.CurrentCulture)))
+                    return (ZWaveLogging)logTable[module.ToLower(CultureInfo.CurrentCulture)];
+                else
+                {
+                    ZWaveLogging log = new ZWaveLogging(module, enable);
+                    logTable.Add(module.ToLower(CultureInfo.CurrentCulture), log);
+                    return log;
+                }
             }
 
 
@@ -191,12 +190,11 @@ namespace Pridevex.ZWave.Logging
 
         public static void EnableDebug(bool enable)
         {
-            // This looks up "framelayer" and "sessionlayer" without a ContainsKey check; if either
-            // module has not been created yet, the cast gives null and setting Enable throws
-            // NullReferenceException.
-            ZWaveLogging log = (ZWaveLogging)logTable["framelayer"];
+            // A module not created yet is created here, so the layer that asks for it later gets
+            // it with this setting.
+            ZWaveLogging log = GetInstance("FrameLayer", enable);
             log.Enable = enable;
-            log = (ZWaveLogging)logTable["sessionlayer"];
+            log = GetInstance("SessionLayer", enable);
             log.Enable = enable;
         }
 
@@ -222,12 +220,8 @@ namespace Pridevex.ZWave.Logging
         public void Write(string text)
         {
 
-            // An instance made with the public constructor has a null module and logs even when
-            // enable is false.
-            if (module != null)
-            {
-                if (!enable) return;
-            }
+            // An instance made with the public constructor starts enabled.
+            if (!enable) return;
 
             mutexLog.WaitOne();
 
@@ -254,18 +248,26 @@ namespace Pridevex.ZWave.Logging
                 {
                     LogEventHandler handler=(LogEventHandler)list[i];
                     elem.handler=handler;
+                    // A caller's own handler gets the line at once; the file write goes through
+                    // the queue below.
+                    if (!handler.Equals(new LogEventHandler(LogFileWrite)))
+                    {
+                        handler(elem.str);
+                        continue;
+                    }
                     // Only one file write runs at a time; later lines wait in writeQueue and are
                     // sent out one by one when each write finishes, so the file order matches the
                     // Write order.
-                    if(writeCompleted)
+                    lock (writeQueue)
                     {
-                        writeCompleted=false;
-                        // Each handler in the list takes the same line, but the work item always
-                        // calls LogFileWrite with the text, never elem.handler.
-                        ThreadPool.QueueUserWorkItem(new WaitCallback(LogFileWrite),elem.str);                      
-                    }else
-                    {
-                        writeQueue.Enqueue(elem);
+                        if(writeCompleted)
+                        {
+                            writeCompleted=false;
+                            ThreadPool.QueueUserWorkItem(new WaitCallback(LogFileWrite),elem.str);                      
+                        }else
+                        {
+                            writeQueue.Enqueue(elem);
+                        }
                     }
                 }
                 
@@ -315,72 +317,83 @@ namespace Pridevex.ZWave.Logging
             string logString=(string)logStr;
 
             mutexFileLog.WaitOne();
-
-            logFile.Refresh();
-
-            if (logFile.Exists)
+            // A file that cannot be renamed, opened or written costs this line only: the error is
+            // printed, the lock released and the next queued line still written.
+            try
             {
-                // With the default 1000000 bytes, once log.txt reaches that size it is renamed to
-                // log_.txt, replacing any earlier log_.txt, so at most one old generation is kept.
-                if (logFile.Length >= LogMaxSize)
+                logFile.Refresh();
+
+                if (logFile.Exists)
                 {
-                    string newFile;
-                    try
+                    // With the default 1000000 bytes, once log.txt reaches that size it is renamed to
+                    // log_.txt, replacing any earlier log_.txt, so at most one old generation is kept.
+                    if (logFile.Length >= LogMaxSize)
                     {
-                        int index = logFilePath.LastIndexOf('.');
-                        // The else branch only runs for a path with no dot, or one whose dot is
-                        // the first character; it appends a timestamp down to the minute.
-                        if (index>0)
+                        string newFile;
+                        try
                         {
-                            int lenDif = logFilePath.Length - index;
-                            newFile = logFilePath.Substring(0, index) + "_" + logFilePath.Substring(index, lenDif);
+                            int index = logFilePath.LastIndexOf('.');
+                            // The else branch only runs for a path with no dot, or one whose dot is
+                            // the first character; it appends a timestamp down to the minute.
+                            if (index>0)
+                            {
+                                int lenDif = logFilePath.Length - index;
+                                newFile = logFilePath.Substring(0, index) + "_" + logFilePath.Substring(index, lenDif);
+                            }
+                            else
+                            {
+                                DateTime time = DateTime.Now;
+                                string fileTime = string.Format(CultureInfo.InvariantCulture, "{0}{1:00}{2:00}-{3:00}{4:00}", time.Year, time.Month, time.Day, time.Hour, time.Minute);
+                                newFile = logFilePath + "_" + fileTime;
+                            }
+                            if (System.IO.File.Exists(newFile))
+                            {
+                                System.IO.File.Delete(newFile);
+                            }
+                            System.IO.File.Move(logFilePath, newFile);
+
                         }
-                        else
+                        catch
                         {
-                            DateTime time = DateTime.Now;
-                            string fileTime = string.Format(CultureInfo.InvariantCulture, "{0}{1:00}{2:00}-{3:00}{4:00}", time.Year, time.Month, time.Day, time.Hour, time.Minute);
-                            newFile = logFilePath + "_" + fileTime;
+                            System.IO.File.Delete(logFilePath);
+                            throw;
                         }
-                        if (System.IO.File.Exists(newFile))
-                        {
-                            System.IO.File.Delete(newFile);
-                        }
-                        System.IO.File.Move(logFilePath, newFile);
 
                     }
-                    catch
-                    {
-                        System.IO.File.Delete(logFilePath);
-                        // If the rename fails, the current log is deleted and the exception goes
-                        // to the thread-pool callback, where an unhandled exception ends the
-                        // process and mutexFileLog is not released.
-                        throw;
-                    }
+                }
 
+
+                using (System.IO.FileStream fs = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write))
+                {
+                    System.IO.StreamWriter w = new System.IO.StreamWriter(fs);
+
+                    w.WriteLine(logString);
+
+                    w.Flush();
+                    w.Close();
                 }
             }
-
-
-            System.IO.FileStream fs = new System.IO.FileStream(logFilePath, System.IO.FileMode.Append, System.IO.FileAccess.Write);
-
-            System.IO.StreamWriter w = new System.IO.StreamWriter(fs);
-
-            w.WriteLine(logString);
-
-            w.Flush();
-            w.Close();
-            mutexFileLog.ReleaseMutex();
-
-            // Here the queue and writeCompleted are used outside mutexLog, while Write reads and
-            // changes them under that mutex.
-            if(writeQueue.Count>0)
+            catch (Exception e)
             {
-                writeElement elem=(writeElement)writeQueue.Dequeue();
-                ThreadPool.QueueUserWorkItem(new WaitCallback(LogFileWrite),elem.str);              
-
-            }else
+                System.Console.WriteLine(e.Message);
+            }
+            finally
             {
-                writeCompleted=true;
+                mutexFileLog.ReleaseMutex();
+            }
+
+            // The queue and writeCompleted are used under the queue's lock, as in Write.
+            lock (writeQueue)
+            {
+                if(writeQueue.Count>0)
+                {
+                    writeElement elem=(writeElement)writeQueue.Dequeue();
+                    ThreadPool.QueueUserWorkItem(new WaitCallback(LogFileWrite),elem.str);              
+
+                }else
+                {
+                    writeCompleted=true;
+                }
             }
 
         }
@@ -433,9 +446,17 @@ namespace Pridevex.ZWave.Logging
         {
             if (!this.disposed)
             {
-                // Only mutexLog is closed; mutexFileLog is not, and the instance stays in the
-                // static logTable after Dispose.
+                // The instance leaves the static logTable, so GetInstance makes a new one;
+                // mutexFileLog is shared by all instances and stays open.
                 disposed = true;
+                if (module != null)
+                {
+                    lock (logTable)
+                    {
+                        if (logTable[module.ToLower(CultureInfo.CurrentCulture)] == this)
+                            logTable.Remove(module.ToLower(CultureInfo.CurrentCulture));
+                    }
+                }
 
                 if (disposing)
                 {
