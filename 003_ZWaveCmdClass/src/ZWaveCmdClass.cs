@@ -259,353 +259,386 @@ namespace ZWaveCmdClass
       public void WriteXml(String filename)
       {
 
-        // The output name gets a "new_" prefix so the source file is not overwritten. A path given
-        // with directories gets the prefix in front of the directory part.
-        filename = "new_" + filename;
+        // The output name gets a "new_" prefix so the source file is not overwritten; a path keeps
+        // its directories.
+        filename = Path.Combine(Path.GetDirectoryName(filename), "new_" + Path.GetFileName(filename));
 
         XmlTextWriter w = new XmlTextWriter(filename, System.Text.Encoding.UTF8);
-
-        w.Formatting = Formatting.Indented;
-        w.WriteStartDocument(false);
-        w.WriteStartElement("zw_classes");
-
-        ZWaveClass zwClass = new ZWaveClass();
-        ZWaveCmd zwCmd = new ZWaveCmd();
-        CmdParam zwCmdParam = new CmdParam();
-
-        ArrayAttrib arrayAttrib = new ArrayAttrib();
-        ArrayLen arrayLen = new ArrayLen();
-        BitFlag bitFlag = new BitFlag();
-        FieldEnum fieldEnum = new FieldEnum();
-        ValueAttrib valueArrtib = new ValueAttrib();
-        BitField bitField = new BitField();
-        ParamDescLoc popDescLoc = new ParamDescLoc();
-        MultiArryField multiArrayField = new MultiArryField();
-        Variant variant = new Variant();
-
-        foreach (DictionaryEntry classKeys in classes.ZwClasses)
+        try
         {
-          w.WriteStartElement("cmd_class");
+          w.Formatting = Formatting.Indented;
+          w.WriteStartDocument(false);
+          w.WriteStartElement("zw_classes");
 
-          zwClass = (ZWaveClass)classKeys.Value;
-          w.WriteAttributeString("key", classKeys.Key.ToString());
-          w.WriteAttributeString("name", zwClass.cmdClassName);
-          w.WriteAttributeString("help", zwClass.cmdClassHelp);
+          ZWaveClass zwClass = new ZWaveClass();
+          ZWaveCmd zwCmd = new ZWaveCmd();
+          CmdParam zwCmdParam = new CmdParam();
 
-          foreach (DictionaryEntry cmdKeys in zwClass.cmd)
+          ArrayAttrib arrayAttrib = new ArrayAttrib();
+          ArrayLen arrayLen = new ArrayLen();
+          BitFlag bitFlag = new BitFlag();
+          FieldEnum fieldEnum = new FieldEnum();
+          ValueAttrib valueArrtib = new ValueAttrib();
+          BitField bitField = new BitField();
+          ParamDescLoc popDescLoc = new ParamDescLoc();
+          MultiArryField multiArrayField = new MultiArryField();
+          Variant variant = new Variant();
+
+          foreach (DictionaryEntry classKeys in classes.ZwClasses)
           {
-            w.WriteStartElement("cmd");
+            w.WriteStartElement("cmd_class");
 
-            zwCmd = (ZWaveCmd)cmdKeys.Value;
-            w.WriteAttributeString("key", cmdKeys.Key.ToString());
-            w.WriteAttributeString("name", zwCmd.cmdName);
-            w.WriteAttributeString("help", zwCmd.CmdHelp);
+            zwClass = (ZWaveClass)classKeys.Value;
+            w.WriteAttributeString("key", classKeys.Key.ToString());
+            w.WriteAttributeString("name", zwClass.cmdClassName);
+            w.WriteAttributeString("help", zwClass.cmdClassHelp);
 
-            foreach (DictionaryEntry paramKeys in zwCmd.cmdParams)
+            foreach (DictionaryEntry cmdKeys in zwClass.cmd)
             {
+              w.WriteStartElement("cmd");
 
-              w.WriteStartElement("param");
+              zwCmd = (ZWaveCmd)cmdKeys.Value;
+              w.WriteAttributeString("key", cmdKeys.Key.ToString());
+              w.WriteAttributeString("name", zwCmd.cmdName);
+              w.WriteAttributeString("help", zwCmd.CmdHelp);
+              w.WriteAttributeString("cmdrecursive", zwCmd.cmdRecursive.ToString());
 
-              zwCmdParam = (CmdParam)paramKeys.Value;
-              w.WriteAttributeString("key", paramKeys.Key.ToString());
-              w.WriteAttributeString("name", zwCmdParam.paramName);
-              w.WriteAttributeString("type", zwCmdParam.paramType.ToString());
-              // typehashcode is what ReadXml parses back as the type, so it has to stay numeric.
-              w.WriteAttributeString("typehashcode", zwCmdParam.paramType.GetHashCode().ToString());
-
-
-
-              foreach (DictionaryEntry param_attrib in zwCmdParam.paramAttribs)
+              // The command's own parameters, then each variant group as a parameter holding its
+              // own, as ReadXml reads them.
+              ArrayList paramTables = new ArrayList();
+              paramTables.Add(zwCmd.cmdParams);
+              foreach (DictionaryEntry groupKeys in zwCmd.variantGroups)
+                paramTables.Add(groupKeys);
+              foreach (Object paramTable in paramTables)
               {
-                switch (zwCmdParam.paramType)
+                Hashtable cmdParams = paramTable as Hashtable;
+                if (cmdParams == null)
                 {
-                case ParamType.ARRAY:
-
-                  if (param_attrib.Value.GetType() == typeof(ArrayAttrib))
-                  {
-                    arrayAttrib = (ArrayAttrib)param_attrib.Value;
-
-                    w.WriteStartElement("arrayattrib");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("is_ascii", arrayAttrib.isAscii.ToString());
-                    w.WriteAttributeString("len", arrayAttrib.len.ToString());
-                    w.WriteEndElement();
-                  }
-                  else if (param_attrib.Value.GetType() == typeof(ArrayLen))
-                  {
-                    arrayLen = (ArrayLen)param_attrib.Value;
-
-                    w.WriteStartElement("arraylen");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("lenmask", arrayLen.lenMask.ToString());
-                    w.WriteAttributeString("lenoffs", arrayLen.lenOffs.ToString());
-                    w.WriteAttributeString("paramoffes", arrayLen.paramOffes.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write ARRAY not handled");
-                  break;
-
-                case ParamType.BIT_24:
-                  if (param_attrib.Value.GetType() == valueArrtib.GetType())
-                  {
-                    valueArrtib = (ValueAttrib)param_attrib.Value;
-
-                    w.WriteStartElement("bit_24");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                    w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write BIT_24 not handled");
-                  break;
-
-                case ParamType.BITMASK:
-                  if (param_attrib.Value.GetType() == popDescLoc.GetType())
-                  {
-                    popDescLoc = (ParamDescLoc)param_attrib.Value;
-
-                    w.WriteStartElement("bitmask");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("param", popDescLoc.param.ToString());
-                    w.WriteAttributeString("paramdesc", popDescLoc.paramDesc.ToString());
-                    w.WriteAttributeString("paramstart", popDescLoc.paramStart.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write BITMASK not handled");
-                  break;
-
-                case ParamType.BYTE:
-                  if (param_attrib.Value.GetType() == valueArrtib.GetType())
-                  {
-                    valueArrtib = (ValueAttrib)param_attrib.Value;
-
-                    w.WriteStartElement("valueattrib");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                    w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
-                    w.WriteEndElement();
-                  }
-                  else if (param_attrib.Value.GetType() == bitFlag.GetType())
-                  {
-                    bitFlag = (ZW_cmd_classes.ZWaveCmdClass.BitFlag)param_attrib.Value;
-
-                    w.WriteStartElement("bitflag");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
-                    w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
-                    w.WriteEndElement();
-                  }
-                  else if (param_attrib.Value.GetType() != typeof(String))
-                    Console.WriteLine("Write BYTE not handled");
-                  break;
-
-                case ParamType.CONST:
-                  if (param_attrib.Value.GetType() == bitFlag.GetType())
-                  {
-                    bitFlag = (ZW_cmd_classes.ZWaveCmdClass.BitFlag)param_attrib.Value;
-
-                    w.WriteStartElement("const");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
-                    w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write CONST not handled");
-                  break;
-
-                case ParamType.DWORD:
-                  if (param_attrib.Value.GetType() == valueArrtib.GetType())
-                  {
-                    valueArrtib = (ValueAttrib)param_attrib.Value;
-
-                    w.WriteStartElement("dword");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                    w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write DWORD not handled");
-                  break;
-
-                case ParamType.ENUM:
-                  if (param_attrib.Value.GetType() == typeof(String))
-                  {
-                    w.WriteStartElement("enum");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("name", param_attrib.Value.ToString());
-                    w.WriteEndElement();
-                  }
-                  else if (param_attrib.Value.GetType() == valueArrtib.GetType())
-                  {
-                    valueArrtib = (ValueAttrib)param_attrib.Value;
-
-                    w.WriteStartElement("valueattrib");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                    w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write ENUM not handled");
-                  break;
-                case ParamType.ENUM_ARRAY:
-                  if (param_attrib.Value.GetType() == typeof(String))
-                  {
-                    w.WriteStartElement("enum");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("name", param_attrib.Value.ToString());
-                    w.WriteEndElement();
-                  }
-                  else if (param_attrib.Value.GetType() != typeof(int))
-                    Console.WriteLine("Write ENUM_ARRAY not handled");
-                  break;
-
-                // Each attribute gets its own multi_array element, which wraps either a bit-flag
-                // list or a paramdescloc.
-                case ParamType.MULTI_ARRAY:
-                  w.WriteStartElement("multi_array");
-                  if (param_attrib.Value.GetType() == typeof(ArrayList))
-                  {
-                    ArrayList entriesArray = new ArrayList();
-
-                    entriesArray = (ArrayList)param_attrib.Value;
-
-                    foreach (BitFlag entry in entriesArray)
-                    {
-                      bitFlag = entry;
-
-                      w.WriteStartElement("bitflag");
-                      w.WriteAttributeString("key", param_attrib.Key.ToString());
-                      w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
-                      w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
-                      w.WriteEndElement();
-                    }
-                  }
-                  else if (param_attrib.Value.GetType() == popDescLoc.GetType())
-                  {
-                    popDescLoc = (ParamDescLoc)param_attrib.Value;
-
-                    w.WriteStartElement("paramdescloc");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-                    w.WriteAttributeString("param", popDescLoc.param.ToString());
-                    w.WriteAttributeString("paramdesc", popDescLoc.paramDesc.ToString());
-                    w.WriteAttributeString("paramstart", popDescLoc.paramStart.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write MULTI_ARRAY not handled");
-                  w.WriteEndElement();
-                  break;
-
-
-
-                case ParamType.STRUCT_BYTE:
-                  // to determine the type of the value, we need to use a local variable
-                  Type XmlparamType = param_attrib.Value.GetType();
-
-                  if (XmlparamType == bitFlag.GetType())
-                  {
-                    w.WriteStartElement("bitflag");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-
-                    bitFlag = (ZW_cmd_classes.ZWaveCmdClass.BitFlag)param_attrib.Value;
-
-                    w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
-                    w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
-                    w.WriteEndElement();
-                  }
-                  else if (XmlparamType == bitField.GetType())
-                  {
-                    w.WriteStartElement("bitfield");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-
-                    bitField = (ZW_cmd_classes.ZWaveCmdClass.BitField)param_attrib.Value;
-
-                    w.WriteAttributeString("fieldname", bitField.fieldName.ToString());
-                    w.WriteAttributeString("fieldmask", bitField.fieldMask.ToString());
-                    w.WriteAttributeString("shifter", bitField.shifter.ToString());
-                    w.WriteEndElement();
-
-                  }
-                  else if (XmlparamType == fieldEnum.GetType())
-                  {
-                    w.WriteStartElement("fieldenum");
-                    w.WriteAttributeString("key", param_attrib.Key.ToString());
-
-                    fieldEnum = (ZW_cmd_classes.ZWaveCmdClass.FieldEnum)param_attrib.Value;
-
-                    w.WriteAttributeString("fieldname", fieldEnum.fieldName.ToString());
-                    w.WriteAttributeString("fieldmask", fieldEnum.fieldMask.ToString());
-                    w.WriteAttributeString("shifter", fieldEnum.shifter.ToString());
-
-                    for (int i = 0; i < fieldEnum.fieldEnum.Count; i++)
-                    {
-                      w.WriteStartElement("fieldenum");
-                      w.WriteAttributeString("value", fieldEnum.fieldEnum[i].ToString());
-                      w.WriteEndElement();
-                    }
-                    w.WriteEndElement();
-
-                  }
-                  else if (XmlparamType == multiArrayField.GetType())
-                  {
-                    w.WriteStartElement("multiarrayfield");
-
-                    multiArrayField = (ZW_cmd_classes.ZWaveCmdClass.MultiArryField)param_attrib.Value;
-
-                    w.WriteAttributeString("fieldname", multiArrayField.fieldName.ToString());
-                    w.WriteAttributeString("fieldmask", multiArrayField.fieldMask.ToString());
-                    w.WriteAttributeString("paramoffs", multiArrayField.paramOffs.ToString());
-                    w.WriteAttributeString("valuemask", multiArrayField.valueMask.ToString());
-                    w.WriteAttributeString("valueoffs", multiArrayField.valueOffs.ToString());
-                    // fieldenum is written as the list's type name, not its entries.
-                    w.WriteAttributeString("fieldenum", multiArrayField.fieldEnum.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write STRUCT_BYTE not handled : " + XmlparamType.Name.ToString());
-                  break;
-
-                case ParamType.VARIANT:
-                  if (param_attrib.Value.GetType() == variant.GetType())
-                  {
-                    variant = (ZW_cmd_classes.ZWaveCmdClass.Variant)param_attrib.Value;
-
-                    w.WriteStartElement("variant");
-                    w.WriteAttributeString("paramoffs", variant.paramOffs.ToString());
-                    w.WriteAttributeString("showhex", variant.showHex.ToString());
-                    w.WriteAttributeString("signed", variant.signed.ToString());
-                    w.WriteAttributeString("sizemask", variant.sizeMask.ToString());
-                    w.WriteAttributeString("sizeoffs", variant.sizeOffs.ToString());
-                    w.WriteEndElement();
-
-                  }
-                  else
-                    Console.WriteLine("Write VARIANT not handled");
-                  break;
-
-                  
-                case ParamType.WORD:
-                  if (param_attrib.Value.GetType() == valueArrtib.GetType())
-                  {
-                    valueArrtib = (ValueAttrib)param_attrib.Value;
-
-                    w.WriteStartElement("word");
-                    w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                    w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
-                    w.WriteEndElement();
-                  }
-                  else
-                    Console.WriteLine("Write WORD not handled");
-                  break;
-
+                  Variant_Group group = (Variant_Group)((DictionaryEntry)paramTable).Value;
+                  w.WriteStartElement("param");
+                  w.WriteAttributeString("key", group.paramKey.ToString());
+                  w.WriteAttributeString("name", group.variantGroupName);
+                  w.WriteAttributeString("type", ParamType.VARIANT_GROUP.ToString());
+                  w.WriteAttributeString("typehashcode", ParamType.VARIANT_GROUP.GetHashCode().ToString());
+                  w.WriteAttributeString("paramoffs", group.paramOffs.ToString());
+                  w.WriteAttributeString("sizemask", group.sizeMask.ToString());
+                  w.WriteAttributeString("sizeoffs", group.sizeOffs.ToString());
+                  w.WriteAttributeString("variantKey", ((DictionaryEntry)paramTable).Key.ToString());
+                  cmdParams = group.grpParams;
                 }
 
+                foreach (DictionaryEntry paramKeys in cmdParams)
+                {
+
+                  w.WriteStartElement("param");
+
+                  zwCmdParam = (CmdParam)paramKeys.Value;
+                  w.WriteAttributeString("key", paramKeys.Key.ToString());
+                  w.WriteAttributeString("name", zwCmdParam.paramName);
+                  w.WriteAttributeString("type", zwCmdParam.paramType.ToString());
+                  // typehashcode is what ReadXml parses back as the type, so it has to stay numeric.
+                  w.WriteAttributeString("typehashcode", zwCmdParam.paramType.GetHashCode().ToString());
+                  if (!String.IsNullOrEmpty(zwCmdParam.paramRecurType))
+                    w.WriteAttributeString("encaptype", zwCmdParam.paramRecurType);
+
+
+
+                  foreach (DictionaryEntry param_attrib in zwCmdParam.paramAttribs)
+                  {
+                    switch (zwCmdParam.paramType)
+                    {
+                    case ParamType.ARRAY:
+
+                      if (param_attrib.Value.GetType() == typeof(ArrayAttrib))
+                      {
+                        arrayAttrib = (ArrayAttrib)param_attrib.Value;
+
+                        w.WriteStartElement("arrayattrib");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("is_ascii", arrayAttrib.isAscii.ToString());
+                        w.WriteAttributeString("len", arrayAttrib.len.ToString());
+                        w.WriteEndElement();
+                      }
+                      else if (param_attrib.Value.GetType() == typeof(ArrayLen))
+                      {
+                        arrayLen = (ArrayLen)param_attrib.Value;
+
+                        w.WriteStartElement("arraylen");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("lenmask", arrayLen.lenMask.ToString());
+                        w.WriteAttributeString("lenoffs", arrayLen.lenOffs.ToString());
+                        w.WriteAttributeString("paramoffes", arrayLen.paramOffes.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write ARRAY not handled");
+                      break;
+
+                    case ParamType.BIT_24:
+                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      {
+                        valueArrtib = (ValueAttrib)param_attrib.Value;
+
+                        w.WriteStartElement("bit_24");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write BIT_24 not handled");
+                      break;
+
+                    case ParamType.BITMASK:
+                      if (param_attrib.Value.GetType() == popDescLoc.GetType())
+                      {
+                        popDescLoc = (ParamDescLoc)param_attrib.Value;
+
+                        w.WriteStartElement("bitmask");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("param", popDescLoc.param.ToString());
+                        w.WriteAttributeString("paramdesc", popDescLoc.paramDesc.ToString());
+                        w.WriteAttributeString("paramstart", popDescLoc.paramStart.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write BITMASK not handled");
+                      break;
+
+                    case ParamType.BYTE:
+                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      {
+                        valueArrtib = (ValueAttrib)param_attrib.Value;
+
+                        w.WriteStartElement("valueattrib");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteEndElement();
+                      }
+                      else if (param_attrib.Value.GetType() == bitFlag.GetType())
+                      {
+                        bitFlag = (ZW_cmd_classes.ZWaveCmdClass.BitFlag)param_attrib.Value;
+
+                        w.WriteStartElement("bitflag");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
+                        w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
+                        w.WriteEndElement();
+                      }
+                      else if (param_attrib.Value.GetType() != typeof(String))
+                        Console.WriteLine("Write BYTE not handled");
+                      break;
+
+                    case ParamType.CONST:
+                      if (param_attrib.Value.GetType() == bitFlag.GetType())
+                      {
+                        bitFlag = (ZW_cmd_classes.ZWaveCmdClass.BitFlag)param_attrib.Value;
+
+                        w.WriteStartElement("const");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
+                        w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write CONST not handled");
+                      break;
+
+                    case ParamType.DWORD:
+                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      {
+                        valueArrtib = (ValueAttrib)param_attrib.Value;
+
+                        w.WriteStartElement("dword");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write DWORD not handled");
+                      break;
+
+                    case ParamType.ENUM:
+                      if (param_attrib.Value.GetType() == typeof(String))
+                      {
+                        w.WriteStartElement("enum");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("name", param_attrib.Value.ToString());
+                        w.WriteEndElement();
+                      }
+                      else if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      {
+                        valueArrtib = (ValueAttrib)param_attrib.Value;
+
+                        w.WriteStartElement("valueattrib");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write ENUM not handled");
+                      break;
+                    case ParamType.ENUM_ARRAY:
+                      if (param_attrib.Value.GetType() == typeof(String))
+                      {
+                        w.WriteStartElement("enum");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("name", param_attrib.Value.ToString());
+                        w.WriteEndElement();
+                      }
+                      else if (param_attrib.Value.GetType() != typeof(int))
+                        Console.WriteLine("Write ENUM_ARRAY not handled");
+                      break;
+
+                    // Each attribute gets its own multi_array element, which wraps either a bit-flag
+                    // list or a paramdescloc.
+                    case ParamType.MULTI_ARRAY:
+                      w.WriteStartElement("multi_array");
+                      if (param_attrib.Value.GetType() == typeof(ArrayList))
+                      {
+                        ArrayList entriesArray = new ArrayList();
+
+                        entriesArray = (ArrayList)param_attrib.Value;
+
+                        foreach (BitFlag entry in entriesArray)
+                        {
+                          bitFlag = entry;
+
+                          w.WriteStartElement("bitflag");
+                          w.WriteAttributeString("key", param_attrib.Key.ToString());
+                          w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
+                          w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
+                          w.WriteEndElement();
+                        }
+                      }
+                      else if (param_attrib.Value.GetType() == popDescLoc.GetType())
+                      {
+                        popDescLoc = (ParamDescLoc)param_attrib.Value;
+
+                        w.WriteStartElement("paramdescloc");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+                        w.WriteAttributeString("param", popDescLoc.param.ToString());
+                        w.WriteAttributeString("paramdesc", popDescLoc.paramDesc.ToString());
+                        w.WriteAttributeString("paramstart", popDescLoc.paramStart.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write MULTI_ARRAY not handled");
+                      w.WriteEndElement();
+                      break;
+
+
+
+                    case ParamType.STRUCT_BYTE:
+                      // to determine the type of the value, we need to use a local variable
+                      Type XmlparamType = param_attrib.Value.GetType();
+
+                      if (XmlparamType == bitFlag.GetType())
+                      {
+                        w.WriteStartElement("bitflag");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+
+                        bitFlag = (ZW_cmd_classes.ZWaveCmdClass.BitFlag)param_attrib.Value;
+
+                        w.WriteAttributeString("flagname", bitFlag.flagName.ToString());
+                        w.WriteAttributeString("flagmask", bitFlag.flagMask.ToString());
+                        w.WriteEndElement();
+                      }
+                      else if (XmlparamType == bitField.GetType())
+                      {
+                        w.WriteStartElement("bitfield");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+
+                        bitField = (ZW_cmd_classes.ZWaveCmdClass.BitField)param_attrib.Value;
+
+                        w.WriteAttributeString("fieldname", bitField.fieldName.ToString());
+                        w.WriteAttributeString("fieldmask", bitField.fieldMask.ToString());
+                        w.WriteAttributeString("shifter", bitField.shifter.ToString());
+                        w.WriteEndElement();
+
+                      }
+                      else if (XmlparamType == fieldEnum.GetType())
+                      {
+                        w.WriteStartElement("fieldenum");
+                        w.WriteAttributeString("key", param_attrib.Key.ToString());
+
+                        fieldEnum = (ZW_cmd_classes.ZWaveCmdClass.FieldEnum)param_attrib.Value;
+
+                        w.WriteAttributeString("fieldname", fieldEnum.fieldName.ToString());
+                        w.WriteAttributeString("fieldmask", fieldEnum.fieldMask.ToString());
+                        w.WriteAttributeString("shifter", fieldEnum.shifter.ToString());
+
+                        for (int i = 0; i < fieldEnum.fieldEnum.Count; i++)
+                        {
+                          w.WriteStartElement("fieldenum");
+                          w.WriteAttributeString("value", fieldEnum.fieldEnum[i].ToString());
+                          w.WriteEndElement();
+                        }
+                        w.WriteEndElement();
+
+                      }
+                      else if (XmlparamType == multiArrayField.GetType())
+                      {
+                        w.WriteStartElement("multiarrayfield");
+
+                        multiArrayField = (ZW_cmd_classes.ZWaveCmdClass.MultiArryField)param_attrib.Value;
+
+                        w.WriteAttributeString("fieldname", multiArrayField.fieldName.ToString());
+                        w.WriteAttributeString("fieldmask", multiArrayField.fieldMask.ToString());
+                        w.WriteAttributeString("paramoffs", multiArrayField.paramOffs.ToString());
+                        w.WriteAttributeString("valuemask", multiArrayField.valueMask.ToString());
+                        w.WriteAttributeString("valueoffs", multiArrayField.valueOffs.ToString());
+                        // fieldenum is written as the list's type name, not its entries.
+                        w.WriteAttributeString("fieldenum", multiArrayField.fieldEnum.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write STRUCT_BYTE not handled : " + XmlparamType.Name.ToString());
+                      break;
+
+                    case ParamType.VARIANT:
+                      if (param_attrib.Value.GetType() == variant.GetType())
+                      {
+                        variant = (ZW_cmd_classes.ZWaveCmdClass.Variant)param_attrib.Value;
+
+                        w.WriteStartElement("variant");
+                        w.WriteAttributeString("paramoffs", variant.paramOffs.ToString());
+                        w.WriteAttributeString("showhex", variant.showHex.ToString());
+                        w.WriteAttributeString("signed", variant.signed.ToString());
+                        w.WriteAttributeString("sizemask", variant.sizeMask.ToString());
+                        w.WriteAttributeString("sizeoffs", variant.sizeOffs.ToString());
+                        w.WriteEndElement();
+
+                      }
+                      else
+                        Console.WriteLine("Write VARIANT not handled");
+                      break;
+
+                  
+                    case ParamType.WORD:
+                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      {
+                        valueArrtib = (ValueAttrib)param_attrib.Value;
+
+                        w.WriteStartElement("word");
+                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteEndElement();
+                      }
+                      else
+                        Console.WriteLine("Write WORD not handled");
+                      break;
+
+                    }
+
+                  }
+                  w.WriteEndElement();
+                }
+                if (paramTable != zwCmd.cmdParams)
+                  w.WriteEndElement();
               }
               w.WriteEndElement();
             }
@@ -613,8 +646,10 @@ namespace ZWaveCmdClass
           }
           w.WriteEndElement();
         }
-        w.WriteEndElement();
-        w.Close();
+        finally
+        {
+          w.Close();
+        }
       }
 
 
@@ -640,7 +675,15 @@ namespace ZWaveCmdClass
         xmldoc.XmlResolver = null;
         XmlTextReader xmlTextReader = new XmlTextReader(fs);
         xmlTextReader.XmlResolver = null;
-        xmldoc.Load(xmlTextReader);
+        try
+        {
+          xmldoc.Load(xmlTextReader);
+        }
+        finally
+        {
+          // The document is read whole here, so the file is closed before it is walked.
+          fs.Close();
+        }
 
         XmlNode classesNode = xmldoc.DocumentElement;  //get access to all command classes
 
@@ -723,9 +766,6 @@ namespace ZWaveCmdClass
             #endregion
           }
         }
-
-
-      fs.Close();
 
 
       //Get system time
@@ -1108,9 +1148,8 @@ namespace ZWaveCmdClass
       public void AddCmd(Byte cmdClassKey, String cmdName, Boolean cmdrecursive, Byte cmdValue)
       {
         String s, S;
-        // "CMD_" is removed from the front even when it occurs later in the name, so names holding
-        // it elsewhere lose their first four characters.
-        if (cmdName.ToUpper().IndexOf("CMD_") != -1)
+        // A leading "CMD_" is removed.
+        if (cmdName.ToUpper().IndexOf("CMD_") == 0)
           s = cmdName.ToUpper().Replace('_', ' ').Remove(0, "CMD_".Length).Trim();
         else
           s = cmdName.ToUpper().Replace('_', ' ').Trim();
@@ -1447,13 +1486,12 @@ namespace ZWaveCmdClass
         ArrayList paramLines = new ArrayList();
         ArrayList[] zwParamArray;
 
-        // An unknown class returns one line holding the raw numbers. The payload is printed with
-        // the array's type name, not its bytes.
+        // An unknown class returns one line holding the raw numbers, the payload as hex bytes.
         if (classes.ZwClasses.ContainsKey(cmdClass) == false)
         {
           paramLines = new ArrayList();
           zwParamArray = new ArrayList[1];
-          paramLines.Add("Class:" + cmdClass + "|" + cmd + "|" + payload);
+          paramLines.Add("Class:" + cmdClass + "|" + cmd + "|" + BitConverter.ToString(payload));
           zwParamArray[0] = paramLines;
           return zwParamArray;
         }
@@ -1563,21 +1601,22 @@ namespace ZWaveCmdClass
                   else
                   {
                     // If the next variant group holds this relative key, the group index moves on
-                    // and the loop ends with break. This break leaves the for loop, not a switch,
-                    // so no further parameters are decoded.
-                    if (zwCmd.variantGroups.Contains(variantGroup + 1))
+                    // and this parameter is decoded from that group.
+                    if (zwCmd.variantGroups.Contains((Byte)(variantGroup + 1)))
                     {
-                      if (((Variant_Group)zwCmd.variantGroups[variantGroup + 1]).grpParams.Contains((Byte)iter - variant_group_param_base))
+                      if (((Variant_Group)zwCmd.variantGroups[(Byte)(variantGroup + 1)]).grpParams.Contains((Byte)(iter - variant_group_param_base)))
                       {
                         variantGroup++;
-                        break;
+                        variant_group = (Variant_Group)zwCmd.variantGroups[variantGroup];
+                        param = (CmdParam)variant_group.grpParams[(Byte)(iter - variant_group_param_base)];
                       }
                     }
                     else
                     {
-                      // Shrinking retSize here ends the loop after this pass, but passeparamLen
-                      // keeps its old value. Later slots of the result array therefore stay null.
+                      // Shrinking retSize here ends the loop after this pass, and the result ends
+                      // with the last decoded parameter.
                       retSize = iter;
+                      passeparamLen = iter + correction;
                     }
                   }
                 }
@@ -1969,7 +2008,6 @@ namespace ZWaveCmdClass
                   if (bitFlag.flagMask == constVal)
                   {
                     found = true;
-                    paramInstance.Append(" : ");
                     paramInstance.Append(bitFlag.flagName);
                     break;
                   }
@@ -2326,10 +2364,11 @@ namespace ZWaveCmdClass
 
                     // The nested command is decoded recursively with the class and command bytes
                     // captured by the earlier cmdclass and cmd parameters. Only the first line of
-                    // each nested slot is kept.
-                    foreach (ArrayList ret in getParams(encap_cmdClass, encap_cmd, encapsulatedPayload))
+                    // each nested slot is kept; a command without parameters adds none.
+                    foreach (ArrayList ret in getParams(encap_cmdClass, encap_cmd, encapsulatedPayload) ?? new ArrayList[0])
                     {
-                      paramLine.Add(ret[0].ToString());
+                      if (ret != null && ret.Count > 0)
+                        paramLine.Add(ret[0].ToString());
                     }                    
                   }
                   else
@@ -2351,10 +2390,10 @@ namespace ZWaveCmdClass
                     value <<= 8;
                     value |= payload[paramOffs + n];
                   }
-                  // The signed view is a plain reinterpretation of the 64-bit value, so short
-                  // negative values are not sign-extended. For example, a one-byte 0xFF shows as
-                  // 255.
-                  Int64 signed = (Int64)value;
+                  // The signed view extends the value's top bit, so a one-byte 0xFF shows as -1;
+                  // in hex the bytes themselves are shown.
+                  Int32 shift = (variant_size > 0 && variant_size < 8) ? 64 - 8 * variant_size : 0;
+                  Int64 signed = ((Int64)(value << shift)) >> shift;
                   if (variant.signed == true)
                   {
                     paramInstance = new StringBuilder("Value = ");
@@ -2363,7 +2402,7 @@ namespace ZWaveCmdClass
                       paramInstance.Append("0x");
                       // PadLeft uses the byte count as a digit count, so the padding is shorter
                       // than two hex digits per byte.
-                      paramInstance.Append(signed.ToString("X2").PadLeft(variant_size, '0'));
+                      paramInstance.Append(value.ToString("X2").PadLeft(variant_size, '0'));
                     }
                     else
                       paramInstance.Append(signed.ToString());

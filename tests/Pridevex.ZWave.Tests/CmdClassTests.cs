@@ -60,6 +60,7 @@ namespace Pridevex.ZWave.Tests
             model.AddClass(37, "COMMAND_CLASS_SWITCH_BINARY");
             model.AddCmd(37, "SWITCH_BINARY_SET", false, 1);
             model.AddCmd(37, "SWITCH_BINARY_GET", false, 2);
+            MultiCommand(model);
 
             string name = "model_" + Guid.NewGuid().ToString("N") + ".xml";
             model.WriteXml(name);
@@ -73,6 +74,10 @@ namespace Pridevex.ZWave.Tests
                 Assert.Equal("Switch Binary Get", read.GetCmd(37, 2));
                 Assert.Equal("Value : On", read.getParams(32, 1, new byte[] { 0xFF })[0][0]);
                 Assert.Equal("Value : 0x07", read.getParams(32, 3, new byte[] { 0x07 })[0][0]);
+                // A recursive command with a variant group comes back whole.
+                ArrayList[] lines = read.getParams(0x8F, 1, new byte[] { 0x01, 0x03, 0x20, 0x03, 0xFF, 0x07 });
+                Assert.Equal("Command Class: COMMAND_CLASS_BASIC", lines[2][0]);
+                Assert.Equal("Tail: 7", lines[5][0]);
             }
             finally
             {
@@ -88,10 +93,9 @@ namespace Pridevex.ZWave.Tests
             Assert.Equal("Command Unknown:32|9", defs.getParams(32, 9, new byte[] { 1 })[0][0]);
         }
 
-        [Fact]
-        public void AParameterAfterAVariantGroupIsDecoded()
+        /// <summary>A recursive command: a count, then a variant group of length, class and command, then a tail.</summary>
+        private static void MultiCommand(Definitions defs)
         {
-            Definitions defs = Shipped();
             defs.AddClass(0x8F, "COMMAND_CLASS_MULTI_CMD");
             defs.AddCmd(0x8F, "MULTI_CMD_ENCAP", true, 1);
             defs.AddParam(0x8F, 1, "Number of Commands", 0, ParamType.BYTE, "amount");
@@ -100,12 +104,54 @@ namespace Pridevex.ZWave.Tests
             defs.AddEncapParam(0x8F, 1, 0, 0, "Command Length", ParamType.BYTE, "length");
             defs.AddEncapParam(0x8F, 1, 0, 1, "Command Class", ParamType.BYTE, "cmdclass");
             defs.AddEncapParam(0x8F, 1, 0, 2, "Command", ParamType.BYTE, "cmd");
+        }
 
+        [Fact]
+        public void AParameterAfterAVariantGroupIsDecoded()
+        {
+            Definitions defs = Shipped();
+            MultiCommand(defs);
             ArrayList[] lines = defs.getParams(0x8F, 1, new byte[] { 0x01, 0x03, 0x20, 0x03, 0xFF, 0x07 });
             Assert.Equal("Number of Commands: 1", lines[0][0]);
             Assert.Equal("Command Class: COMMAND_CLASS_BASIC", lines[2][0]);
             Assert.Equal("Command: BASIC_REPORT", lines[3][0]);
             Assert.Equal("Tail: 7", lines[5][0]);
+
+            // A parameter the next variant group holds is decoded from that group.
+            defs.AddCmd(0x8F, "MULTI_CMD_TWO", true, 2);
+            defs.AddParam(0x8F, 2, "Number of Commands", 0, ParamType.BYTE, "amount");
+            defs.AddVariantGroup(0x8F, 2, "First", 0, 1, new Definitions.Variant_Group { paramOffs = 0, sizeMask = 0xFF });
+            defs.AddEncapParam(0x8F, 2, 0, 0, "Command Length", ParamType.BYTE, "length");
+            defs.AddEncapParam(0x8F, 2, 0, 1, "Command Class", ParamType.BYTE, "cmdclass");
+            defs.AddEncapParam(0x8F, 2, 0, 2, "Command", ParamType.BYTE, "cmd");
+            defs.AddVariantGroup(0x8F, 2, "Second", 1, 4, new Definitions.Variant_Group { paramOffs = 0, sizeMask = 0xFF });
+            defs.AddEncapParam(0x8F, 2, 1, 3, "Second Length", ParamType.BYTE, "length");
+            lines = defs.getParams(0x8F, 2, new byte[] { 0x01, 0x02, 0x20, 0x03, 0x05 });
+            Assert.Equal(5, lines.Length);
+            Assert.Equal("Second Length: 5", lines[4][0]);
+        }
+
+        [Fact]
+        public void AVariantIsReadSignedAndAnInnerCommandWithoutParametersAddsNothing()
+        {
+            Definitions defs = Shipped();
+            defs.AddClass(0x31, "COMMAND_CLASS_SENSOR_MULTILEVEL");
+            defs.AddCmd(0x31, "SENSOR_MULTILEVEL_REPORT", false, 5);
+            defs.AddParam(0x31, 5, "Size", 0, ParamType.BYTE, "");
+            defs.AddParam(0x31, 5, "Reading", 1, ParamType.VARIANT, "");
+            defs.AddAttrib(0x31, 5, 1, 0, new Definitions.Variant { paramOffs = 0, sizeMask = 0x07, signed = true });
+            Assert.Equal("Value = -2", defs.getParams(0x31, 5, new byte[] { 0x02, 0xFF, 0xFE })[1][1]);
+
+            defs.AddClass(0x60, "COMMAND_CLASS_MULTI_CHANNEL");
+            defs.AddCmd(0x60, "MULTI_CHANNEL_CMD_ENCAP", true, 6);
+            defs.AddParam(0x60, 6, "Length", 0, ParamType.BYTE, "length");
+            defs.AddParam(0x60, 6, "Command Class", 1, ParamType.BYTE, "cmdclass");
+            defs.AddParam(0x60, 6, "Command", 2, ParamType.BYTE, "cmd");
+            defs.AddParam(0x60, 6, "Data", 3, ParamType.VARIANT, "");
+            defs.AddAttrib(0x60, 6, 3, 0, new Definitions.Variant { paramOffs = 0, sizeMask = 0xFF });
+            ArrayList[] lines = defs.getParams(0x60, 6, new byte[] { 0x03, 0x20, 0x02, 0x00 });
+            Assert.Equal("Command: BASIC_GET", lines[2][0]);
+            Assert.Equal(new ArrayList { "Data : " }, lines[3]);
         }
 
         [Fact]
