@@ -2,9 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Pridevex.ZWave.Communication;
-using Pridevex.ZWave.Logging;
 
 namespace Pridevex.ZWave.Tests
 {
@@ -59,13 +57,5 @@ namespace Pridevex.ZWave.Tests
         }
 
         public static readonly byte[] Ack = { 0x06 };
-
-        [ModuleInitializer]
-        internal static void FrameLayerLogsFirst()
-        {
-            // As in ApplicationLayer.Open, the frame layer's log is the first one made in the
-            // process, so it is the one that writes log.txt.
-            ZWaveLogging.GetInstance("FrameLayer", false);
-        }
     }
 }

@@ -301,7 +301,7 @@ namespace Pridevex.ZWave.Tests
             byte[] mask = { 0x06 };
             Assert.Equal(1, app.ZWaveTest(1, 10, 4, 2, TXOption.TransmitOptionAcknowledge, 0, mask));
             WaitFor(() => events.Tests.Count == 5);
-            // Events are raised on the thread pool, in no fixed order.
+            // Sorted by node id: the end report (node 0) first, then each node's rounds.
             TestEventArgs[] reports = events.Tests.OrderBy(r => r.NodeId).ToArray();
             Assert.Equal(new byte[] { 0, 2, 2, 3, 3 }, reports.Select(r => r.NodeId));
             Assert.Equal(new byte[] { 0, 0, 0, 1, 1 }, reports.Select(r => r.Status));
