@@ -93,17 +93,25 @@ namespace Pridevex.ZWave.Tests
             Assert.Equal("Command Unknown:32|9", defs.getParams(32, 9, new byte[] { 1 })[0][0]);
         }
 
-        /// <summary>A recursive command: a count, then a variant group of length, class and command, then a tail.</summary>
+        /// <summary>
+        /// A recursive command: a count, then a variant group of length, class and command. Command
+        /// 1 ends with a tail, command 2 with a second variant group.
+        /// </summary>
         private static void MultiCommand(Definitions defs)
         {
             defs.AddClass(0x8F, "COMMAND_CLASS_MULTI_CMD");
-            defs.AddCmd(0x8F, "MULTI_CMD_ENCAP", true, 1);
-            defs.AddParam(0x8F, 1, "Number of Commands", 0, ParamType.BYTE, "amount");
+            for (byte cmd = 1; cmd <= 2; cmd++)
+            {
+                defs.AddCmd(0x8F, "MULTI_CMD_ENCAP_" + cmd, true, cmd);
+                defs.AddParam(0x8F, cmd, "Number of Commands", 0, ParamType.BYTE, "amount");
+                defs.AddVariantGroup(0x8F, cmd, "Encapsulated Command", 0, 1, new Definitions.Variant_Group { paramOffs = 0, sizeMask = 0xFF, sizeOffs = 0 });
+                defs.AddEncapParam(0x8F, cmd, 0, 0, "Command Length", ParamType.BYTE, "length");
+                defs.AddEncapParam(0x8F, cmd, 0, 1, "Command Class", ParamType.BYTE, "cmdclass");
+                defs.AddEncapParam(0x8F, cmd, 0, 2, "Command", ParamType.BYTE, "cmd");
+            }
             defs.AddParam(0x8F, 1, "Tail", 4, ParamType.BYTE, "length");
-            defs.AddVariantGroup(0x8F, 1, "Encapsulated Command", 0, 1, new Definitions.Variant_Group { paramOffs = 0, sizeMask = 0xFF, sizeOffs = 0 });
-            defs.AddEncapParam(0x8F, 1, 0, 0, "Command Length", ParamType.BYTE, "length");
-            defs.AddEncapParam(0x8F, 1, 0, 1, "Command Class", ParamType.BYTE, "cmdclass");
-            defs.AddEncapParam(0x8F, 1, 0, 2, "Command", ParamType.BYTE, "cmd");
+            defs.AddVariantGroup(0x8F, 2, "Second", 1, 4, new Definitions.Variant_Group { paramOffs = 0, sizeMask = 0xFF });
+            defs.AddEncapParam(0x8F, 2, 1, 3, "Second Length", ParamType.BYTE, "length");
         }
 
         [Fact]
@@ -118,14 +126,6 @@ namespace Pridevex.ZWave.Tests
             Assert.Equal("Tail: 7", lines[5][0]);
 
             // A parameter the next variant group holds is decoded from that group.
-            defs.AddCmd(0x8F, "MULTI_CMD_TWO", true, 2);
-            defs.AddParam(0x8F, 2, "Number of Commands", 0, ParamType.BYTE, "amount");
-            defs.AddVariantGroup(0x8F, 2, "First", 0, 1, new Definitions.Variant_Group { paramOffs = 0, sizeMask = 0xFF });
-            defs.AddEncapParam(0x8F, 2, 0, 0, "Command Length", ParamType.BYTE, "length");
-            defs.AddEncapParam(0x8F, 2, 0, 1, "Command Class", ParamType.BYTE, "cmdclass");
-            defs.AddEncapParam(0x8F, 2, 0, 2, "Command", ParamType.BYTE, "cmd");
-            defs.AddVariantGroup(0x8F, 2, "Second", 1, 4, new Definitions.Variant_Group { paramOffs = 0, sizeMask = 0xFF });
-            defs.AddEncapParam(0x8F, 2, 1, 3, "Second Length", ParamType.BYTE, "length");
             lines = defs.getParams(0x8F, 2, new byte[] { 0x01, 0x02, 0x20, 0x03, 0x05 });
             Assert.Equal(5, lines.Length);
             Assert.Equal("Second Length: 5", lines[4][0]);
