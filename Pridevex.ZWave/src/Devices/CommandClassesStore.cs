@@ -17,20 +17,20 @@ namespace Pridevex.ZWave.Devices
 		uint EEP_CLASS_START;
 		byte[] storedClasses;
 
-		NodeBitmask[] NodeMask;
+		NodeBitmask[] nodeMasks;
 
 		public event GetExternalStorageBufferEventHandler GetExternalStorageBuffer;
 		public event PutExternalStorageBufferEventHandler PutExternalStorageBuffer;
 
 		/// <summary>
-		/// Must run before Store, CmdClasses or IsSupported, since NodeMask is only created here.
+		/// Must run before Store, CmdClasses or IsSupported, since the node masks are only created here.
 		/// </summary>
 		public void Load()
 		{
-			NodeMask = new NodeBitmask[EEP_MAX_CLASSES];
-			for (int i = 0; i < NodeMask.Length; i ++)
+			nodeMasks = new NodeBitmask[EEP_MAX_CLASSES];
+			for (int i = 0; i < nodeMasks.Length; i ++)
 			{
-				NodeMask[i] = new NodeBitmask(EEP_BITMASK_LENGTH);
+				nodeMasks[i] = new NodeBitmask(EEP_BITMASK_LENGTH);
 			}
 			GetStoredClassTable();
 			// A zero entry marks a free slot, so its mask stays empty and is not read.
@@ -85,7 +85,7 @@ namespace Pridevex.ZWave.Devices
 					if (!StoreClassIndex((byte)emptyIndex, cmdClass))//Store class
 						return false;
 					// A newly assigned slot must start with no nodes before this one is added.
-					NodeMask[emptyIndex].ZWaveNodeMaskClear();
+					nodeMasks[emptyIndex].ZWaveNodeMaskClear();
 					StoreNodeMaskByte(nodeId,(byte)emptyIndex,true);//Add support for this class
 				}
 				else
@@ -114,7 +114,7 @@ namespace Pridevex.ZWave.Devices
 			}
 			catch (Exception e)
 			{
-				Console.WriteLine(e.Message.ToString());
+				Console.WriteLine(e.Message);
 				return false;
 			}
 			return true;
@@ -124,12 +124,12 @@ namespace Pridevex.ZWave.Devices
 			// Only the byte holding this node is written: node 9 gives byte (9-1)>>3 = 1 of the
 			// mask.
 			uint offset = (uint)(EEP_CLASS_START + index * EEP_BITMASK_LENGTH) ;
-			uint i = (uint)((nodeId - 1u) >> 3);
+			uint i = (nodeId - 1u) >> 3;
 			if (val == true)
-				NodeMask[index].ZWaveNodeMaskSetBit(nodeId);
+				nodeMasks[index].ZWaveNodeMaskSetBit(nodeId);
 			else
-				NodeMask[index].ZWaveNodeMaskClearBit(nodeId);
-			byte nodeByte = NodeMask[index].Get(nodeId);
+				nodeMasks[index].ZWaveNodeMaskClearBit(nodeId);
+			byte nodeByte = nodeMasks[index].Get(nodeId);
 
 			if (UsingExternalStorage == false)
 				mController.Memory.PutByte(offset+i,nodeByte);
@@ -150,17 +150,17 @@ namespace Pridevex.ZWave.Devices
 				else
 				{
 					if (GetExternalStorageBuffer != null)
-						buff = GetExternalStorageBuffer((uint)EEP_CLASS_START+maskNo*EEP_BITMASK_LENGTH , EEP_BITMASK_LENGTH);
+						buff = GetExternalStorageBuffer(EEP_CLASS_START+maskNo*EEP_BITMASK_LENGTH , EEP_BITMASK_LENGTH);
 				}
 
 				// Read and store errors are printed and swallowed, leaving the in-memory mask as
 				// it was.
-				if (this.NodeMask.Length > maskNo)
-					this.NodeMask[maskNo].Store(buff);
+				if (this.nodeMasks.Length > maskNo)
+					this.nodeMasks[maskNo].Store(buff);
 			}
 			catch (Exception e)
 			{
-				Console.WriteLine(e.Message.ToString());
+				Console.WriteLine(e.Message);
 			}
 		}
 		void GetStoredClassTable() //only internal use
@@ -173,7 +173,7 @@ namespace Pridevex.ZWave.Devices
 				else
 				{
 					if (GetExternalStorageBuffer != null)
-						buff = GetExternalStorageBuffer((uint)EEPROM_START , (byte)EEP_MAX_CLASSES);
+						buff = GetExternalStorageBuffer(EEPROM_START , (byte)EEP_MAX_CLASSES);
 				}
 				// A missing or wrongly sized buffer keeps the current table, which starts zeroed.
 				if (buff.Length == storedClasses.Length)
@@ -196,7 +196,7 @@ namespace Pridevex.ZWave.Devices
 			for (uint j = 0; j < EEP_MAX_CLASSES ; j++)
 			{
 				if (storedClasses[j] == 0) continue;	//Skip index if no CmdClass is stored at this index
-				if (NodeMask[j].ZWaveNodeMaskNodeIn(nodeId))
+				if (nodeMasks[j].ZWaveNodeMaskNodeIn(nodeId))
 				{
 					tmpClasses[foundCount++] = storedClasses[j];
 				}
@@ -217,12 +217,12 @@ namespace Pridevex.ZWave.Devices
 		}
 		public bool IsSupported(byte nodeId, byte cmdClass)
 		{
-			byte findClass = CmdClassToIndex(cmdClass);
+			byte classIndex = CmdClassToIndex(cmdClass);
 			// 0xFF is the not-found marker from CmdClassToIndex.
-			if (findClass == 0xFF)
+			if (classIndex == 0xFF)
 				return false;
 			else
-				return NodeMask[findClass].ZWaveNodeMaskNodeIn(nodeId);
+				return nodeMasks[classIndex].ZWaveNodeMaskNodeIn(nodeId);
 		}
 		byte CmdClassToIndex(byte cmdClass)
 		{
@@ -238,18 +238,18 @@ namespace Pridevex.ZWave.Devices
 		{
 			// Masks are cleared only after Load; the class table, this copy and the stored one,
 			// is zeroed either way.
-			if (NodeMask != null)
+			if (nodeMasks != null)
 			{
 				for (int i = 0; i < EEP_MAX_CLASSES; i ++)
 				{
-					NodeMask[i].ZWaveNodeMaskClear();
+					nodeMasks[i].ZWaveNodeMaskClear();
 
 					if (UsingExternalStorage == false)
-						mController.Memory.PutBuffer(EEP_CLASS_START+(uint)i * 29, NodeMask[i].Get(), 29);
+						mController.Memory.PutBuffer(EEP_CLASS_START+(uint)i * EEP_BITMASK_LENGTH, nodeMasks[i].Get(), EEP_BITMASK_LENGTH);
 					else
 					{
 						if (PutExternalStorageBuffer!= null)
-							PutExternalStorageBuffer((uint)(EEP_CLASS_START+i * 29), NodeMask[i].Get(), 29);
+							PutExternalStorageBuffer((uint)(EEP_CLASS_START+i * EEP_BITMASK_LENGTH), nodeMasks[i].Get(), EEP_BITMASK_LENGTH);
 					}
 				}
 			}
@@ -260,7 +260,7 @@ namespace Pridevex.ZWave.Devices
 			else
 			{
 				if (PutExternalStorageBuffer != null)
-					PutExternalStorageBuffer((uint)EEPROM_START, storedClasses, EEP_MAX_CLASSES);
+					PutExternalStorageBuffer(EEPROM_START, storedClasses, EEP_MAX_CLASSES);
 			}
 		}
 
@@ -307,7 +307,7 @@ namespace Pridevex.ZWave.Devices
 
 			for (int i = 0; i < EEP_MAX_CLASSES; i ++)
 			{
-				mController.Memory.PutBuffer(EEP_CLASS_START+(uint)i * 29, NodeMask[i].Get(), 29);
+				mController.Memory.PutBuffer(EEP_CLASS_START+(uint)i * EEP_BITMASK_LENGTH, nodeMasks[i].Get(), EEP_BITMASK_LENGTH);
 			}
 
 			//restore flag for external memory usage
