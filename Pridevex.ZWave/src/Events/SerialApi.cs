@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO.Ports;
 using System.Threading;
 using System.ComponentModel;
 using System.Diagnostics;
@@ -164,14 +163,13 @@ namespace Pridevex.ZWave.Devices
             {
                 if (value)
                 {
-                    // Within 1..232, nodeId - 1 is 0..231, so the byte casts never truncate.
-                    nodeMask[(byte)(nodeId - 1) >> 3] |= (byte)(1 << ((byte)(nodeId - 1) & 0x7));
+                    nodeMask[(nodeId - 1) >> 3] |= (byte)(1 << ((nodeId - 1) & 0x7));
                 }
                 else
                 {
                     // Clears only this node's bit; the other seven nodes sharing the byte keep
                     // their state.
-                    nodeMask[(byte)(nodeId - 1) >> 3] &= (byte)~(1 << ((byte)(nodeId - 1) & 0x7));
+                    nodeMask[(nodeId - 1) >> 3] &= (byte)~(1 << ((nodeId - 1) & 0x7));
                 }
                 return true;
             }
@@ -210,9 +208,6 @@ namespace Pridevex.ZWave.Logging
                     bgWorker.WorkerSupportsCancellation = true;
                     bgWorker.DoWork += new DoWorkEventHandler(bgWorker_DoWork);
                     bgWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(bgWorker_RunWorkerCompleted);
-                }
-                else
-                {
                 }
             }
         }
@@ -346,7 +341,7 @@ namespace Pridevex.ZWave.Logging
                     }
                     else
                     {
-                        System.Diagnostics.Debug.WriteLine("isBusy=true");
+                        Debug.WriteLine("isBusy=true");
                     }
                 }
             }
