@@ -336,9 +336,7 @@ namespace Pridevex.ZWave.Communication
 		/// <param name="commandpacket">This parameter should be the command packet cast as an object.</param>
         private void DataPacketRX_CF(object commandpacket)
         {
-            // The new instance is discarded at once; only the cast state object is used.
-            cmdpacket cmptr = new cmdpacket();
-            cmptr = (cmdpacket)commandpacket;
+            cmdpacket cmptr = (cmdpacket)commandpacket;
 
             DataFrame.CommandType cmd = cmptr.cmd;
             DataPacket packet = cmptr.packet;
@@ -424,8 +422,8 @@ namespace Pridevex.ZWave.Communication
                             break;
                         
                         case NodeStatus.ProtocolDone:
-                            AddNodeEventArgs apaddenodeargsdone = new AddNodeEventArgs(addedNode, cmd, status);
-                            if (AddNodeEvent != null) AddNodeEvent(this, apaddenodeargsdone);
+                            AddNodeEventArgs apaddnodeargsdone = new AddNodeEventArgs(addedNode, cmd, status);
+                            if (AddNodeEvent != null) AddNodeEvent(this, apaddnodeargsdone);
                             break;
                     }
                     break;
@@ -576,11 +574,10 @@ namespace Pridevex.ZWave.Communication
                 case DataFrame.CommandType.CmdZWaveSetSlaveLearnMode:
                     // payload[2] holds the node id before the change and payload[3] the new one. A
                     // new id of 0 means the virtual node was removed.
-                    byte bStatus = payload[1], oldNodeId = 0, nNodeId = 0;
-                    bStatus = payload[1];
-                    oldNodeId = payload[2];
-                    nNodeId = payload[3];
-                    if (nNodeId == 0)
+                    byte bStatus = payload[1];
+                    byte oldNodeId = payload[2];
+                    byte newNodeId = payload[3];
+                    if (newNodeId == 0)
                     {
                         NodeRemove(oldNodeId);
                     }
@@ -588,7 +585,7 @@ namespace Pridevex.ZWave.Communication
                     {
                         // The reply is treated as a virtual slave without asking the controller,
                         // so IsVirtual is set directly.
-                        node = ZWaveGetNodeProtocolInfo(nNodeId, true);
+                        node = ZWaveGetNodeProtocolInfo(newNodeId, true);
                         node.IsVirtual = true;
                         if (payload.Length - 6 > 0)
                         {
@@ -599,7 +596,7 @@ namespace Pridevex.ZWave.Communication
                         nodeTable.add(node);
 
                     }
-                    SlaveEventArgs slaveEventArgs = new SlaveEventArgs(bStatus, oldNodeId, nNodeId);
+                    SlaveEventArgs slaveEventArgs = new SlaveEventArgs(bStatus, oldNodeId, newNodeId);
                     if (SlaveEvent != null)
                         SlaveEvent(this, slaveEventArgs);
                     break;
@@ -633,8 +630,8 @@ namespace Pridevex.ZWave.Communication
                         // check for null.
                         if (payload.Length >= 6)
                         {
-                            TestEventArgs testEvebtArgs = new TestEventArgs(payload[1], payload[2], payload[3], payload[4], payload[5]);
-                            TestEvent(this, testEvebtArgs);
+                            TestEventArgs testEventArgs = new TestEventArgs(payload[1], payload[2], payload[3], payload[4], payload[5]);
+                            TestEvent(this, testEventArgs);
                         }
                         else
                             TestEvent(this, null);
@@ -812,9 +809,7 @@ namespace Pridevex.ZWave.Communication
             byte[] payload = res.GetPayload();
             // The Controller* properties read byte 0 of this reply.
             ctrlCapabilities = payload;
-            // Bit 0 of the capability byte is the secondary-controller flag (matching
-            // CtrlCapabilities.IS_SECONDARY).
-            slaveController = ((payload[0] & 0x01) == 0) ? false : true;
+            slaveController = ((payload[0] & (byte)CtrlCapabilities.IS_SECONDARY) == 0) ? false : true;
 
             return payload;
         }
@@ -928,25 +923,18 @@ namespace Pridevex.ZWave.Communication
             if (status != TXStatus.CompleteOk)
                 return libraryType;
 
-            try
-            {
-                libraryType = new VersionInfoType();
-            }
-            catch (Exception)
-            {
+            libraryType = new VersionInfoType();
 
-            }
-
-            UTF7Encoding ascii = new UTF7Encoding();
-            byte[] temp = res.GetPayload();
+            UTF7Encoding versionEncoding = new UTF7Encoding();
+            byte[] payload = res.GetPayload();
             // The version string is the 6 bytes at offset 6, with one trailing NUL stripped. The
             // library type is the byte at index 12.
-            libraryType.ver = ascii.GetString(temp, 6, 6);
+            libraryType.ver = versionEncoding.GetString(payload, 6, 6);
             if (libraryType.ver.EndsWith("\0"))
             {
                 libraryType.ver = libraryType.ver.Remove(libraryType.ver.Length - 1, 1);
             }
-            libraryType.lib = (Library)temp[12];
+            libraryType.lib = (Library)payload[12];
             return libraryType;
         }
 
@@ -2029,8 +2017,8 @@ namespace Pridevex.ZWave.Communication
         public void ZWaveStopLearnMode()
         {
             DataPacket req = new DataPacket();
-            // 0x05 is sent as the stop mode for add-node, with no response expected.
-            req.AddPayload((byte)0x05);
+            // The stop mode for add-node, with no response expected.
+            req.AddPayload((byte)Mode.NodeStop);
             bool status = sessionLayer.RequestWithNoResponse(DataFrame.CommandType.CmdZWaveAddNodeToNetwork, req);
             if (status != true)
                 throw new ApplicationLayerException("CMD_ZWaveADD_NODE_TO_NETWORK");
@@ -2194,16 +2182,16 @@ namespace Pridevex.ZWave.Communication
                 }
             }
 
-            byte[] nodeProtoInfomation = res.GetPayload();
+            byte[] nodeProtocolInfo = res.GetPayload();
             bool isVirtual = false;
             if (checkIfVirtual)
             {
                 isVirtual = ZWaveIsVirtualNode(nodeId);
             }
             // Reply bytes 0–5 go to the six Node fields in order. Command classes are left null.
-            return new Node(nodeId, nodeProtoInfomation[0], nodeProtoInfomation[1], 
-                nodeProtoInfomation[2], nodeProtoInfomation[3], 
-                nodeProtoInfomation[4], nodeProtoInfomation[5],
+            return new Node(nodeId, nodeProtocolInfo[0], nodeProtocolInfo[1], 
+                nodeProtocolInfo[2], nodeProtocolInfo[3], 
+                nodeProtocolInfo[4], nodeProtocolInfo[5],
                 null, isVirtual);
         }
 
@@ -3140,13 +3128,11 @@ namespace Pridevex.ZWave.Communication
                 {
                     if (value)
                     {
-                        // The (byte) cast binds only to nodeId. The range check above keeps ids at
-                        // 232 or below, so the index stays under 29.
-                        nodeMask[((byte)nodeId - 1) >> 3] |= (byte)(1 << (((byte)nodeId - 1) & 7));
+                        nodeMask[(nodeId - 1) >> 3] |= (byte)(1 << ((nodeId - 1) & 7));
                     }
                     else
                     {
-                        nodeMask[((byte)nodeId - 1) >> 3] &= (byte)(~(1 << (((byte)nodeId - 1) & 7)));
+                        nodeMask[(nodeId - 1) >> 3] &= (byte)(~(1 << ((nodeId - 1) & 7)));
                     }
 
                     return true;

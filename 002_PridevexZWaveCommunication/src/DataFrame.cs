@@ -332,14 +332,14 @@ namespace Pridevex.ZWave.Communication
             // the trailing checksum.
             byte[] buffer = new byte[payloadIdx + 5];
 
-            buffer[0] = (byte)HeaderType.StartOfFrame;
+            buffer[IDX_HEADER] = (byte)HeaderType.StartOfFrame;
             // The length counts type, command, payload and checksum but not the start-of-frame
             // byte or itself. Three payload bytes give 0x06 here and an 8-byte frame in total.
-            buffer[1] = (byte)(this.payloadIdx + 3);
-            buffer[2] = (byte)type;
-            buffer[3] = (byte)cmd;
+            buffer[IDX_LENGTH] = (byte)(this.payloadIdx + 3);
+            buffer[IDX_TYPE] = (byte)type;
+            buffer[IDX_CMD] = (byte)cmd;
 
-            Array.Copy(this.payloadBuffer, 0, buffer, 4, this.payloadIdx);   // Copy payload buffer to frame buffer
+            Array.Copy(this.payloadBuffer, 0, buffer, IDX_DATA, this.payloadIdx);   // Copy payload buffer to frame buffer
 
             // Add checksum to buffer
             buffer[buffer.Length - 1] = calculateChecksum();

@@ -531,7 +531,7 @@ namespace Pridevex.ZWave.Communication
                     {
                         // Three is taken off for type, command and checksum: a length of 5 leaves
                         // room for 2 data bytes.
-                        currentDataFrame = new DataFrame((byte)(buffer - 3));
+                        currentDataFrame = new DataFrame((byte)(buffer - MIN_FRAME_SIZE));
 
                         this.parserState = FrameReceiveState.FRS_TYPE;
                     }

@@ -477,7 +477,7 @@ namespace Pridevex.ZWave.Communication
         }
         #endregion
 
-        #region Frame Reveived
+        #region Frame Received
         public void FrameReceived(DataFrame frame)
         {
             if (frame == null)
@@ -579,7 +579,7 @@ namespace Pridevex.ZWave.Communication
         }
         #endregion
 
-        #region Delcare 
+        #region Declare
         /// <summary>
         /// This name lower-cases to the "sessionlayer" key used by EnableDebug; it starts disabled.
         /// </summary>
@@ -669,17 +669,17 @@ namespace Pridevex.ZWave.Communication
         public TimeoutEvent()
         {
             System.Threading.TimerCallback callback = new System.Threading.TimerCallback(TimerCallbackHandler);
-            timeoutTimer = new System.Threading.Timer(callback, this, -1, -1);
+            timeoutTimer = new System.Threading.Timer(callback, this, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
         }
         public bool WaitOne(int timeout)
         {
             // The timeout timer sets timertimeout and wakes the wait; the flag is cleared before
             // the timer is started, so even a timeout of 0 is seen.
             timertimeout = false;
-            timeoutTimer.Change(timeout, -1);
+            timeoutTimer.Change(timeout, System.Threading.Timeout.Infinite);
             // The wait ends when a packet arrives or the timer fires.
             responseEvent.WaitOne();
-            timeoutTimer.Change(-1, -1);
+            timeoutTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
             return !timertimeout;
         }
 

@@ -186,7 +186,7 @@ namespace Pridevex.ZWave.Logging
                 ZWaveLogging log = (ZWaveLogging)logTable[module.ToLower(CultureInfo.CurrentCulture)];
                 log.Enable = enable;
             }
-        }//end static EnableModel
+        }//end static EnableModule
 
         public static void EnableDebug(bool enable)
         {
@@ -471,4 +471,4 @@ namespace Pridevex.ZWave.Logging
 
         public delegate void LogEventHandler(string logString);
     }//end class ZWaveLogging
-}//end namespace ZWave
+}//end namespace Pridevex.ZWave.Logging
