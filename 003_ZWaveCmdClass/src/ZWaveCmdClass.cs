@@ -23,7 +23,7 @@ namespace ZWaveCmdClass
   public class ZW_cmd_classes
   {
     /// <summary>
-    /// Unused in the shown code.
+    /// Not used by this class.
     /// </summary>
     private const Byte ZWAVE_APPLICATION_VAL_OFFSET = 2;
     
@@ -278,9 +278,9 @@ namespace ZWaveCmdClass
           ArrayLen arrayLen = new ArrayLen();
           BitFlag bitFlag = new BitFlag();
           FieldEnum fieldEnum = new FieldEnum();
-          ValueAttrib valueArrtib = new ValueAttrib();
+          ValueAttrib valueAttrib = new ValueAttrib();
           BitField bitField = new BitField();
-          ParamDescLoc popDescLoc = new ParamDescLoc();
+          ParamDescLoc paramDescLoc = new ParamDescLoc();
           MultiArryField multiArrayField = new MultiArryField();
           Variant variant = new Variant();
 
@@ -375,14 +375,14 @@ namespace ZWaveCmdClass
                       break;
 
                     case ParamType.BIT_24:
-                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      if (param_attrib.Value.GetType() == valueAttrib.GetType())
                       {
-                        valueArrtib = (ValueAttrib)param_attrib.Value;
+                        valueAttrib = (ValueAttrib)param_attrib.Value;
 
                         w.WriteStartElement("bit_24");
                         w.WriteAttributeString("key", param_attrib.Key.ToString());
-                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteAttributeString("hasdefines", valueAttrib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueAttrib.showHex.ToString());
                         w.WriteEndElement();
                       }
                       else
@@ -390,15 +390,15 @@ namespace ZWaveCmdClass
                       break;
 
                     case ParamType.BITMASK:
-                      if (param_attrib.Value.GetType() == popDescLoc.GetType())
+                      if (param_attrib.Value.GetType() == paramDescLoc.GetType())
                       {
-                        popDescLoc = (ParamDescLoc)param_attrib.Value;
+                        paramDescLoc = (ParamDescLoc)param_attrib.Value;
 
                         w.WriteStartElement("bitmask");
                         w.WriteAttributeString("key", param_attrib.Key.ToString());
-                        w.WriteAttributeString("param", popDescLoc.param.ToString());
-                        w.WriteAttributeString("paramdesc", popDescLoc.paramDesc.ToString());
-                        w.WriteAttributeString("paramstart", popDescLoc.paramStart.ToString());
+                        w.WriteAttributeString("param", paramDescLoc.param.ToString());
+                        w.WriteAttributeString("paramdesc", paramDescLoc.paramDesc.ToString());
+                        w.WriteAttributeString("paramstart", paramDescLoc.paramStart.ToString());
                         w.WriteEndElement();
                       }
                       else
@@ -406,14 +406,14 @@ namespace ZWaveCmdClass
                       break;
 
                     case ParamType.BYTE:
-                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      if (param_attrib.Value.GetType() == valueAttrib.GetType())
                       {
-                        valueArrtib = (ValueAttrib)param_attrib.Value;
+                        valueAttrib = (ValueAttrib)param_attrib.Value;
 
                         w.WriteStartElement("valueattrib");
                         w.WriteAttributeString("key", param_attrib.Key.ToString());
-                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteAttributeString("hasdefines", valueAttrib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueAttrib.showHex.ToString());
                         w.WriteEndElement();
                       }
                       else if (param_attrib.Value.GetType() == bitFlag.GetType())
@@ -446,14 +446,14 @@ namespace ZWaveCmdClass
                       break;
 
                     case ParamType.DWORD:
-                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      if (param_attrib.Value.GetType() == valueAttrib.GetType())
                       {
-                        valueArrtib = (ValueAttrib)param_attrib.Value;
+                        valueAttrib = (ValueAttrib)param_attrib.Value;
 
                         w.WriteStartElement("dword");
                         w.WriteAttributeString("key", param_attrib.Key.ToString());
-                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteAttributeString("hasdefines", valueAttrib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueAttrib.showHex.ToString());
                         w.WriteEndElement();
                       }
                       else
@@ -468,14 +468,14 @@ namespace ZWaveCmdClass
                         w.WriteAttributeString("name", param_attrib.Value.ToString());
                         w.WriteEndElement();
                       }
-                      else if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      else if (param_attrib.Value.GetType() == valueAttrib.GetType())
                       {
-                        valueArrtib = (ValueAttrib)param_attrib.Value;
+                        valueAttrib = (ValueAttrib)param_attrib.Value;
 
                         w.WriteStartElement("valueattrib");
                         w.WriteAttributeString("key", param_attrib.Key.ToString());
-                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteAttributeString("hasdefines", valueAttrib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueAttrib.showHex.ToString());
                         w.WriteEndElement();
                       }
                       else
@@ -499,9 +499,7 @@ namespace ZWaveCmdClass
                       w.WriteStartElement("multi_array");
                       if (param_attrib.Value.GetType() == typeof(ArrayList))
                       {
-                        ArrayList entriesArray = new ArrayList();
-
-                        entriesArray = (ArrayList)param_attrib.Value;
+                        ArrayList entriesArray = (ArrayList)param_attrib.Value;
 
                         foreach (BitFlag entry in entriesArray)
                         {
@@ -514,15 +512,15 @@ namespace ZWaveCmdClass
                           w.WriteEndElement();
                         }
                       }
-                      else if (param_attrib.Value.GetType() == popDescLoc.GetType())
+                      else if (param_attrib.Value.GetType() == paramDescLoc.GetType())
                       {
-                        popDescLoc = (ParamDescLoc)param_attrib.Value;
+                        paramDescLoc = (ParamDescLoc)param_attrib.Value;
 
                         w.WriteStartElement("paramdescloc");
                         w.WriteAttributeString("key", param_attrib.Key.ToString());
-                        w.WriteAttributeString("param", popDescLoc.param.ToString());
-                        w.WriteAttributeString("paramdesc", popDescLoc.paramDesc.ToString());
-                        w.WriteAttributeString("paramstart", popDescLoc.paramStart.ToString());
+                        w.WriteAttributeString("param", paramDescLoc.param.ToString());
+                        w.WriteAttributeString("paramdesc", paramDescLoc.paramDesc.ToString());
+                        w.WriteAttributeString("paramstart", paramDescLoc.paramStart.ToString());
                         w.WriteEndElement();
                       }
                       else
@@ -619,13 +617,13 @@ namespace ZWaveCmdClass
 
                   
                     case ParamType.WORD:
-                      if (param_attrib.Value.GetType() == valueArrtib.GetType())
+                      if (param_attrib.Value.GetType() == valueAttrib.GetType())
                       {
-                        valueArrtib = (ValueAttrib)param_attrib.Value;
+                        valueAttrib = (ValueAttrib)param_attrib.Value;
 
                         w.WriteStartElement("word");
-                        w.WriteAttributeString("hasdefines", valueArrtib.hasDefines.ToString());
-                        w.WriteAttributeString("showhex", valueArrtib.showHex.ToString());
+                        w.WriteAttributeString("hasdefines", valueAttrib.hasDefines.ToString());
+                        w.WriteAttributeString("showhex", valueAttrib.showHex.ToString());
                         w.WriteEndElement();
                       }
                       else
@@ -662,13 +660,12 @@ namespace ZWaveCmdClass
         T1 = Environment.TickCount;
         Variant_Group variant_group = new Variant_Group();
 
-        Stream fs = null;
-        fs = File.OpenRead(filename);
+        Stream fs = File.OpenRead(filename);
 
         Byte cmdClassKey, cmdKey, paramKey, variantKey;
         String cmdClassName, cmdClassHelp, cmdName, cmdHelp, paramRecurType, paramName;
         bool cmdRecursive;
-        Byte paramHash, variantGroupHash;
+        Byte paramHash;
 
         XmlDocument xmldoc = new XmlDocument();
         // Null resolvers stop the reader from fetching external entities or DTDs.
@@ -723,7 +720,7 @@ namespace ZWaveCmdClass
               paramHash = Convert.ToByte(paramNode.Attributes["typehashcode"].Value);      //access the param typehashcode
 
                 //if node (variant_group) is VARIANT Group type
-              if (paramHash == 13)/* VARIANT GROUP TYPE */
+              if (paramHash == (Byte)ParamType.VARIANT_GROUP)
               {
                 variant_group.paramOffs = Convert.ToByte(paramNode.Attributes["paramoffs"].Value);
                 variant_group.sizeMask = Convert.ToByte(paramNode.Attributes["sizemask"].Value);
@@ -787,9 +784,9 @@ namespace ZWaveCmdClass
         ArrayLen arrayLen = new ArrayLen();
         BitFlag bitFlag = new BitFlag();
         FieldEnum fieldEnum = new FieldEnum();
-        ValueAttrib valueArrtib = new ValueAttrib();
+        ValueAttrib valueAttrib = new ValueAttrib();
         BitField bitField = new BitField();
-        ParamDescLoc popDescLoc = new ParamDescLoc();
+        ParamDescLoc paramDescLoc = new ParamDescLoc();
         Variant variant = new Variant();
 
         String attribType;
@@ -803,7 +800,7 @@ namespace ZWaveCmdClass
           // paramAttribs by the child's key.
           switch (paramtypehashcode)
           {
-          case 5:   /* TYPE_ARRAY : arrayattrib, arraylen */
+          case (Byte)ParamType.ARRAY: /* arrayattrib, arraylen */
             if (attribType == "arrayattrib")
             {
               key = Convert.ToByte(level5.Attributes["key"].Value);
@@ -832,28 +829,28 @@ namespace ZWaveCmdClass
             else
               Console.WriteLine("ARRAY not handled - text : " + attribType);
             break;
-          case 4:   /* TYPE_BIT_24 : valueattrib */
+          case (Byte)ParamType.BIT_24: /* valueattrib */
             key = Convert.ToByte(level5.Attributes["key"].Value);
-            valueArrtib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
-            valueArrtib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
+            valueAttrib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
+            valueAttrib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
 
             if (encapsulated)
-              AddEncapAttrib(class_key, cmd_key, param_key, key, valueArrtib, variantKey);
+              AddEncapAttrib(class_key, cmd_key, param_key, key, valueAttrib, variantKey);
             else
-              AddAttrib(class_key, cmd_key, param_key, key, valueArrtib);
+              AddAttrib(class_key, cmd_key, param_key, key, valueAttrib);
             break;
-          case 6:   /* TYPE_BITMASK : paramdescloc */
+          case (Byte)ParamType.BITMASK: /* paramdescloc */
             key = Convert.ToByte(level5.Attributes["key"].Value);
-            popDescLoc.param = Convert.ToByte(level5.Attributes["param"].Value);
-            popDescLoc.paramDesc = Convert.ToByte(level5.Attributes["paramdesc"].Value);
-            popDescLoc.paramStart = Convert.ToByte(level5.Attributes["paramstart"].Value);
+            paramDescLoc.param = Convert.ToByte(level5.Attributes["param"].Value);
+            paramDescLoc.paramDesc = Convert.ToByte(level5.Attributes["paramdesc"].Value);
+            paramDescLoc.paramStart = Convert.ToByte(level5.Attributes["paramstart"].Value);
 
             if (encapsulated)
-              AddEncapAttrib(class_key, cmd_key, param_key, key, popDescLoc, variantKey);
+              AddEncapAttrib(class_key, cmd_key, param_key, key, paramDescLoc, variantKey);
             else
-              AddAttrib(class_key, cmd_key, param_key, key, popDescLoc);
+              AddAttrib(class_key, cmd_key, param_key, key, paramDescLoc);
             break;
-          case 1:   /* TYPE_BYTE : bitflag, valueattrib */
+          case (Byte)ParamType.BYTE: /* bitflag, valueattrib */
             key = Convert.ToByte(level5.Attributes["key"].Value);
 
             if (attribType == "bitflag")
@@ -868,18 +865,18 @@ namespace ZWaveCmdClass
             }
             else if (attribType == "valueattrib")
             {
-              valueArrtib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
-              valueArrtib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
+              valueAttrib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
+              valueAttrib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
 
               if (encapsulated)
-                AddEncapAttrib(class_key, cmd_key, param_key, key, valueArrtib, variantKey);
+                AddEncapAttrib(class_key, cmd_key, param_key, key, valueAttrib, variantKey);
               else
-                AddAttrib(class_key, cmd_key, param_key, key, valueArrtib);
+                AddAttrib(class_key, cmd_key, param_key, key, valueAttrib);
             }
             else
               Console.WriteLine("BYTE not handled - text : " + attribType);
             break;
-          case 11:  /* TYPE_CONST : bitflag */
+          case (Byte)ParamType.CONST: /* bitflag */
             key = Convert.ToByte(level5.Attributes["key"].Value);
             bitFlag.flagName = level5.Attributes["flagname"].Value;
             bitFlag.flagMask = Convert.ToByte(level5.Attributes["flagmask"].Value);
@@ -889,18 +886,18 @@ namespace ZWaveCmdClass
             else
               AddAttrib(class_key, cmd_key, param_key, key, bitFlag);
             break;
-          case 3:   /* TYPE_DWORD : valueattrib */
+          case (Byte)ParamType.DWORD: /* valueattrib */
             key = Convert.ToByte(level5.Attributes["key"].Value);
-            valueArrtib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
-            valueArrtib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
+            valueAttrib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
+            valueAttrib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
 
             if (encapsulated)
-              AddEncapAttrib(class_key, cmd_key, param_key, key, valueArrtib, variantKey);
+              AddEncapAttrib(class_key, cmd_key, param_key, key, valueAttrib, variantKey);
             else
-              AddAttrib(class_key, cmd_key, param_key, key, valueArrtib);
+              AddAttrib(class_key, cmd_key, param_key, key, valueAttrib);
             break;
-          case 8:   /* TYPE_ENUM : enumvalue, valeattrib */
-          case 9:   /* TYPE_ENUM_ARRAY */
+          case (Byte)ParamType.ENUM: /* enumvalue, valueattrib */
+          case (Byte)ParamType.ENUM_ARRAY:
             key = Convert.ToByte(level5.Attributes["key"].Value);
 
             if (level5.Name == "enum")
@@ -914,17 +911,17 @@ namespace ZWaveCmdClass
             }
             else if (level5.Name == "valueattrib")
             {
-              valueArrtib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
-              valueArrtib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
+              valueAttrib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
+              valueAttrib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
 
               if (encapsulated)
-                AddEncapAttrib(class_key, cmd_key, param_key, key, valueArrtib, variantKey);
+                AddEncapAttrib(class_key, cmd_key, param_key, key, valueAttrib, variantKey);
               else
-                AddAttrib(class_key, cmd_key, param_key, key, valueArrtib);
+                AddAttrib(class_key, cmd_key, param_key, key, valueAttrib);
 
             }
             break;
-          case 10:  /* TYPE_MULTI_ARRAY : bitflag, paramdescloc */
+          case (Byte)ParamType.MULTI_ARRAY: /* bitflag, paramdescloc */
             // MULTI_ARRAY lists nest one level deeper. Each bit flag is appended to the list
             // stored under its key.
             foreach (XmlNode level6 in level5)
@@ -944,21 +941,21 @@ namespace ZWaveCmdClass
               }
               else if (level6.Name == "paramdescloc")
               {
-                popDescLoc.param = Convert.ToByte(level6.Attributes["param"].Value);
-                popDescLoc.paramDesc = Convert.ToByte(level6.Attributes["paramdesc"].Value);
-                popDescLoc.paramStart = Convert.ToByte(level6.Attributes["paramstart"].Value);
+                paramDescLoc.param = Convert.ToByte(level6.Attributes["param"].Value);
+                paramDescLoc.paramDesc = Convert.ToByte(level6.Attributes["paramdesc"].Value);
+                paramDescLoc.paramStart = Convert.ToByte(level6.Attributes["paramstart"].Value);
 
                 if (encapsulated)
-                  AddEncapAttrib(class_key, cmd_key, param_key, key, popDescLoc, variantKey);
+                  AddEncapAttrib(class_key, cmd_key, param_key, key, paramDescLoc, variantKey);
                 else
-                  AddAttrib(class_key, cmd_key, param_key, key, popDescLoc);
+                  AddAttrib(class_key, cmd_key, param_key, key, paramDescLoc);
               }
               else
                 Console.WriteLine("MULTI_ARRAY not handled - text : " + attribType);
             }
 
             break;
-          case 7:   /* TYPE_STRUCT_BYTE : fieldenum, bitfield, bitflag */
+          case (Byte)ParamType.STRUCT_BYTE: /* fieldenum, bitfield, bitflag */
 
             // This walks all children of the parameter, not of level5. With several children, each
             // is processed once per child.
@@ -1015,7 +1012,7 @@ namespace ZWaveCmdClass
             }
 
             break;
-          case 12:  /* TYPE_VARIANT : */
+          case (Byte)ParamType.VARIANT:
 
             // key stays 0, so the Variant is stored as attribute 0, where getParams reads it.
             variant.paramOffs = Convert.ToByte(level5.Attributes["paramoffs"].Value);
@@ -1032,15 +1029,15 @@ namespace ZWaveCmdClass
 
             break;
 
-          case 2:   /* TYPE_WORD : valueattrib */
+          case (Byte)ParamType.WORD: /* valueattrib */
             // key stays 0 for WORD, matching the attribute 0 that getParams expects.
-            valueArrtib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
-            valueArrtib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
+            valueAttrib.hasDefines = Convert.ToBoolean(level5.Attributes["hasdefines"].Value);
+            valueAttrib.showHex = Convert.ToBoolean(level5.Attributes["showhex"].Value);
 
             if (encapsulated)
-              AddEncapAttrib(class_key, cmd_key, param_key, key, valueArrtib, variantKey);
+              AddEncapAttrib(class_key, cmd_key, param_key, key, valueAttrib, variantKey);
             else
-              AddAttrib(class_key, cmd_key, param_key, key, valueArrtib);
+              AddAttrib(class_key, cmd_key, param_key, key, valueAttrib);
             break;
           default:
             Console.WriteLine("ParamType not handled - paramtypehashcode : " + paramtypehashcode.ToString());
@@ -1435,7 +1432,7 @@ namespace ZWaveCmdClass
 
       public String GetParam(Byte classKey, Byte cmdKey, Byte paramKey)
       {
-        ZWaveCmd zwCmd = (ZWaveCmd)_GetCmd(classKey, cmdKey);
+        ZWaveCmd zwCmd = _GetCmd(classKey, cmdKey);
 
         if (zwCmd.cmdParams != null)
         {
@@ -1535,7 +1532,7 @@ namespace ZWaveCmdClass
           Int32 n_nop = 0;
           Byte variantGroup = 0;
           Int32 variant_group_param_base = 0;
-          Boolean variantGuroupFlag = false;
+          Boolean variantGroupFlag = false;
           int param_size = 0;
           String encapsulatedParamName="";
 
@@ -1565,12 +1562,12 @@ namespace ZWaveCmdClass
               // 0x35 with sizeMask 0x0F and sizeOffs 0 gives 5. An offset beyond the payload
               // yields 0 rather than throwing.
               param_size = (variant_group.paramOffs < payload.Length) ? (payload[variant_group.paramOffs] & variant_group.sizeMask) >> variant_group.sizeOffs : 0;
-              variantGuroupFlag = true;
+              variantGroupFlag = true;
               // The first group parameter is always key 0, because iter equals
               // variant_group_param_base at this point.
               param = (CmdParam)variant_group.grpParams[(Byte)(iter - variant_group_param_base)];
             }
-            else if (variantGuroupFlag == true)
+            else if (variantGroupFlag == true)
             {
               variant_group = (Variant_Group)zwCmd.variantGroups[variantGroup];
 
@@ -1635,7 +1632,7 @@ namespace ZWaveCmdClass
               param = (CmdParam)zwCmd.cmdParams[(Byte)iter];
             }
 
-            switch ((ParamType)param.paramType)
+            switch (param.paramType)
             {
             case ParamType.BYTE:  //BYTE type
               {
