@@ -296,6 +296,23 @@ namespace ZWaveControllerStandIn
             return (clockBase + (int)(DateTime.Now - clockSetAt).TotalMinutes) % (7 * 24 * 60);
         }
 
+        /// <summary>
+        /// Minutes since Sunday 00:00 of [weekday, hour, minute]. The host's weekday byte counts
+        /// Sunday to Tuesday as +1 to +3, Wednesday as 0 and Thursday to Saturday as -3 to -1.
+        /// </summary>
+        static int WeekMinutes(byte[] p)
+        {
+            int weekday = (sbyte)p[0];
+            int day = weekday > 0 ? weekday - 1 : weekday == 0 ? 3 : weekday + 7;
+            return (day * 24 + p[1]) * 60 + p[2];
+        }
+
+        /// <summary>The host's weekday byte for a day counted from Sunday 0 to Saturday 6.</summary>
+        static byte Weekday(int day)
+        {
+            return (byte)(day < 3 ? day + 1 : day == 3 ? 0 : day - 7);
+        }
+
         #endregion
 
         /// <summary>Answers one request from the host; p is its payload.</summary>
@@ -486,19 +503,19 @@ namespace ZWaveControllerStandIn
                     Promiscuous = p[0] != 0;
                     break;
                 case 0x30: // ClockSet
-                    clockBase = (p[0] * 24 + p[1]) * 60 + p[2];
+                    clockBase = WeekMinutes(p);
                     clockSetAt = DateTime.Now;
                     Response(cmd, 0x01);
                     break;
                 case 0x31: // ClockGet
                 {
                     int m = ClockMinutes();
-                    Response(cmd, (byte)(m / (24 * 60)), (byte)(m / 60 % 24), (byte)(m % 60));
+                    Response(cmd, Weekday(m / (24 * 60)), (byte)(m / 60 % 24), (byte)(m % 60));
                     break;
                 }
                 case 0x32: // ClockCompare: 0 when equal, 1 when the time given has passed, 2 when it is to come
                 {
-                    int given = (p[0] * 24 + p[1]) * 60 + p[2], now = ClockMinutes();
+                    int given = WeekMinutes(p), now = ClockMinutes();
                     Response(cmd, (byte)(given == now ? 0 : given < now ? 1 : 2));
                     break;
                 }

@@ -239,6 +239,11 @@ namespace Pridevex.ZWave.Tests
             // In the weekday scheme Sunday is +1, Wednesday 0 and Saturday -1.
             app.ClockSet(new Time(new DateTime(2026, 12, 13, 8, 5, 0)));
             Assert.False(app.ClockCompare(new Time(1, 8, 5)));
+            Time saturday = new Time(new DateTime(2025, 3, 8, 23, 59, 0));
+            app.ClockSet(saturday);
+            now = app.ClockGet();
+            Assert.Equal(new byte[] { 0xFF, 23, 59 }, new[] { now.weekday, now.hour, now.minute });
+            Assert.False(app.ClockCompare(saturday));
             Assert.Equal(0, new Time(new DateTime(2026, 12, 16)).weekday);
             Assert.Equal(0xFF, new Time(new DateTime(2026, 12, 19)).weekday);
         }
